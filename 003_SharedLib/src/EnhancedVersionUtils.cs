@@ -230,8 +230,9 @@ public static class EnhancedVersionUtils
         if (version2 == null)
             return 1;
 
-        // Compare base versions
-        var baseComparison = version1.BaseVersion.CompareTo(version2.BaseVersion);
+        // Compare base versions, with missing build/revision parts read as 0 (1.2 == 1.2.0.0)
+        static System.Version Full(System.Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
+        var baseComparison = Full(version1.BaseVersion).CompareTo(Full(version2.BaseVersion));
         if (baseComparison != 0)
             return baseComparison;
 

@@ -40,7 +40,19 @@ public static class FileDownloader
 
     private static void ExtractZipFile(string zipFilePath, string extractPath, ILogger logger)
     {
-        ZipFile.ExtractToDirectory(zipFilePath, extractPath, true);
+        // net48's ZipFile.ExtractToDirectory cannot overwrite, so extract entry by entry.
+        var root = Path.GetFullPath(extractPath + Path.DirectorySeparatorChar);
+        using (var archive = ZipFile.OpenRead(zipFilePath))
+        {
+            foreach (var entry in archive.Entries.Where(e => e.Name.Length > 0))
+            {
+                var target = Path.GetFullPath(Path.Combine(root, entry.FullName));
+                if (!target.StartsWith(root, StringComparison.Ordinal))
+                    throw new IOException($"Zip entry {entry.FullName} lies outside {extractPath}.");
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                entry.ExtractToFile(target, overwrite: true);
+            }
+        }
         logger.LogInformation("File unzipped successfully.");
     }
 

@@ -414,7 +414,7 @@ public sealed class HeartbeatClient
 
             try
             {
-                var response = JsonSerializer.Deserialize<Common.Models.ApiResponse<Common.Models.HeartbeatResponseV2>>(rawResult.ResponseBody);
+                var response = JsonSerializer.Deserialize<SharedLib.Models.Api.ApiResponse<Common.Models.HeartbeatResponseV2>>(rawResult.ResponseBody);
 
                 if (response?.Success == true && response.Data != null)
                 {

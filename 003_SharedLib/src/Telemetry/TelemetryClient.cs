@@ -135,10 +135,10 @@ public sealed class TelemetryClient : ITelemetryClient
     {
       using var conn = DatabaseFactory.CreateApplicationConnection();
       
-       var ingestMode = MetaData.GetValue("Telemetry_IngestMode", conn).Value;
-  var perfSas = MetaData.GetValue("Telemetry_Sas_Performance", conn).Value;    
-    var signalsSas = MetaData.GetValue("Telemetry_Sas_Signals", conn).Value;
-var expiryUtcStr = MetaData.GetValue("Telemetry_Sas_ExpiryUtc", conn).Value;
+       var ingestMode = MetaData.GetValue("Telemetry_IngestMode", conn).TextValue;
+  var perfSas = MetaData.GetValue("Telemetry_Sas_Performance", conn).TextValue;    
+    var signalsSas = MetaData.GetValue("Telemetry_Sas_Signals", conn).TextValue;
+var expiryUtcStr = MetaData.GetValue("Telemetry_Sas_ExpiryUtc", conn).TextValue;
       if (string.IsNullOrWhiteSpace(signalsSas) && string.IsNullOrWhiteSpace(perfSas))
             {
      return null; // No persisted config
@@ -180,23 +180,23 @@ var expiryUtcStr = MetaData.GetValue("Telemetry_Sas_ExpiryUtc", conn).Value;
    var totalSent = appSent + perfSent + installSent;
       var hasErrors = errors.Count > 0;
 
-       MetaData.UpdateValue("Telemetry_LastFlush_Timestamp", conn, value: DateTimeText.FormatUtc(timestamp.UtcDateTime)); 
- MetaData.UpdateValue("Telemetry_LastFlush_TotalSent", conn, number: totalSent);
-         MetaData.UpdateValue("Telemetry_LastFlush_Success", conn, number: hasErrors ? 0 : 1);
-    MetaData.UpdateValue("Telemetry_LastFlush_AppSent", conn, number: appSent);
-    MetaData.UpdateValue("Telemetry_LastFlush_PerfSent", conn, number: perfSent);
-   MetaData.UpdateValue("Telemetry_LastFlush_InstallSent", conn, number: installSent);
+       MetaData.UpdateValue("Telemetry_LastFlush_Timestamp", conn, textValue: DateTimeText.FormatUtc(timestamp.UtcDateTime)); 
+ MetaData.UpdateValue("Telemetry_LastFlush_TotalSent", conn, intValue: totalSent);
+         MetaData.UpdateValue("Telemetry_LastFlush_Success", conn, intValue: hasErrors ? 0 : 1);
+    MetaData.UpdateValue("Telemetry_LastFlush_AppSent", conn, intValue: appSent);
+    MetaData.UpdateValue("Telemetry_LastFlush_PerfSent", conn, intValue: perfSent);
+   MetaData.UpdateValue("Telemetry_LastFlush_InstallSent", conn, intValue: installSent);
 
          if (hasErrors)
             {
    var errorSummary = string.Join("; ", errors);
-     MetaData.UpdateValue("Telemetry_LastFlush_Errors", conn, value: errorSummary);
- MetaData.UpdateValue("Telemetry_LastFlush_ErrorCount", conn, number: errors.Count);
+     MetaData.UpdateValue("Telemetry_LastFlush_Errors", conn, textValue: errorSummary);
+ MetaData.UpdateValue("Telemetry_LastFlush_ErrorCount", conn, intValue: errors.Count);
  }
  else
    {
-    MetaData.UpdateValue("Telemetry_LastFlush_Errors", conn, value: ""); // Clear previous errors
-    MetaData.UpdateValue("Telemetry_LastFlush_ErrorCount", conn, number: 0);
+    MetaData.UpdateValue("Telemetry_LastFlush_Errors", conn, textValue: ""); // Clear previous errors
+    MetaData.UpdateValue("Telemetry_LastFlush_ErrorCount", conn, intValue: 0);
    }
 
     _logger.LogDebug("[TelemetryClient] Stored flush results in metadata: TotalSent={TotalSent}, Errors={ErrorCount}", 
