@@ -31,8 +31,11 @@ namespace SharedLib
             CancellationToken cancellationToken,
             ILogger logger,
             bool isServer = true,
-            string pipeName = "8fb7dd3d-dccc-4182-8e20-b21b3bfea341")
+            string pipeName = "8fb7dd3d-dccc-4182-8e20-b21b3bfea341",
+            bool publishActiveTrustRecord = false,
+            string? trustedClientApplicationId = null)
         {
+            pipeName = trustedClientApplicationId ?? pipeName;
             ArgumentNullException.ThrowIfNull(onMessageReceived);
             ArgumentNullException.ThrowIfNull(logger);
             if (string.IsNullOrWhiteSpace(pipeName))

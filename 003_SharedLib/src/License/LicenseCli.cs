@@ -9,7 +9,6 @@ using SharedLib.DataTables.Diag;
 using SharedLib.Database;
 using SharedLib.Helpers;
 using SharedLib.Security;
-using SharedLib.SystemCore;
 using SharedLib.SystemInfo;
 using SharedLib.Telemetry;
 
@@ -157,7 +156,7 @@ namespace SharedLib.License
             try
             {
                 var license = LicenseManager.GetCurrentLicense();
-                var (tenantId, _) = LicenseManager.GetTelemetryInfo();
+                var (tenantId, _, _) = LicenseManager.GetTelemetryInfo();
 
                 AppConfig.EnsureLoaded();
 

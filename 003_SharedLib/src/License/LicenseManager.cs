@@ -97,14 +97,14 @@ public static class LicenseManager
                 Key = licenseKey,
                 UserEmail = userEmail,
                 OrgId = orgId,
-                IsValid = true,
+                IsValid = !string.IsNullOrWhiteSpace(licenseKey) || !string.IsNullOrWhiteSpace(userEmail),
                 DeviceState = deviceState ?? "UNKNOWN"
             };
 
             if (DateTimeText.TryParseUtc(expiryDateStr, out var expiryDate))
             {
                 licenseInfo.ExpiryDate = expiryDate;
-                licenseInfo.IsValid = expiryDate > DateTime.UtcNow;
+                licenseInfo.IsValid &= expiryDate > DateTime.UtcNow;
             }
 
             _logger?.LogDebug("Retrieved license: Type={Type}, Key={Key}, Email={Email}, Valid={Valid}, State={State}",
@@ -823,7 +823,7 @@ public static class LicenseManager
 
             var deviceId = GetDeviceIdFromMetadata();
             var deviceName = Environment.MachineName;
-            string endpoint = "https://api.bratetia.app/api/v1/licenses/validate";
+            string endpoint = $"{(AppConfig.ApiBase ?? CanonicalApiShortlinkBase).TrimEnd('/')}/api/v1/licenses/validate";
 
             //  Validation request to backend
             var validateReq = new Common.Models.LicenseValidationRequest
