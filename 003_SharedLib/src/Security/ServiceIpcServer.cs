@@ -98,7 +98,11 @@ public sealed class ServiceIpcServer : IAsyncDisposable
                     outBufferSize: 0,
                     pipeSecurity);
 
-                await accepted.WaitForConnectionAsync(token).ConfigureAwait(false);
+                // Closing the pending instance ends the wait where the runtime ignores the token.
+                using (token.Register(() => accepted?.Dispose()))
+                {
+                    await accepted.WaitForConnectionAsync(token).ConfigureAwait(false);
+                }
 
                 // Handle each connection independently so a slow/hostile client never stalls
                 // the accept loop or other callers.
@@ -106,7 +110,7 @@ public sealed class ServiceIpcServer : IAsyncDisposable
                 accepted = null;  // ownership transfers to the connection task.
                 _ = Task.Run(() => HandleConnectionAsync(captured, token), token);
             }
-            catch (OperationCanceledException)
+            catch (Exception ex) when (token.IsCancellationRequested && ex is OperationCanceledException or ObjectDisposedException)
             {
                 accepted?.Dispose();
                 break;
