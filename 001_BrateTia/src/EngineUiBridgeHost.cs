@@ -10,7 +10,7 @@ using SharedLib;
 
 internal sealed class EngineUiBridgeHost : IDisposable
 {
-    private const string ClientDevicePageUrl = "https://console.bratetia.example/device-hub.html";
+    private static string ClientDevicePageUrl => SharedLib.Config.AppConfig.Get("DeviceHubPageUrl") ?? "https://console.bratetia.example/device-hub.html";
     private static readonly int[] CandidatePorts = [58439, 58440, 58441, 58442, 58443, 58444, 58445, 58446, 58447, 58448];
 
     // Origins explicitly allowed to open the bridge WebSocket. We intentionally do
