@@ -22,13 +22,13 @@ public enum AgentLifecycleAction
 
 public static class ServiceControlQuery
 {
-    public static ServiceStartState QueryStartState(string? serviceName)
-    {
-        if (!OperatingSystem.IsWindows())
-        {
-            return ServiceStartState.Unknown;
-        }
+    public static ServiceStartState QueryStartState(string? serviceName) =>
+        OperatingSystem.IsWindows() ? QueryServiceControlManager(serviceName) : ServiceStartState.Unknown;
 
+    // Kept apart so that runtimes without ServiceController.StartType never compile it.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static ServiceStartState QueryServiceControlManager(string? serviceName)
+    {
         try
         {
             var name = serviceName ?? ServiceRecoveryConfigurator.DefaultServiceName;

@@ -1,0 +1,145 @@
+using System.IO.Pipes;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using BrateTia;
+using BrateTia.Orchestration;
+using BrateTia.Services;
+using BrateTia.Services.Agent;
+using BrateTia.Tests.Support;
+using BrateTia.UI;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Win32;
+using SharedLib;
+using SharedLib.DataTables.Diag;
+using SharedLib.License;
+using SharedLib.Security;
+
+namespace BrateTia.Tests.Program;
+
+public class DeviceHubTests
+{
+    private const string BridgePipe = "8fb7dd3d-dccc-4182-8e20-b21b3bfea341";
+
+    [Fact] // P6: the bridge reads the service, serves HTTP, forwards allowed commands and ends on the engine's Shutdown.
+    public async Task Bridge_ServesStatusForwardsAllowedCommandsAndEndsOnShutdown()
+    {
+        TestEnvironment.UseFreshDatabase();
+        LicenseManager.SetLicense(key: "ABCD-EFGH-IJKL", orgId: "ORG-6", authToken: "jwt"); // behind the licence check
+        var engine = new EngineOrchestrator(NullLogger.Instance, new NoLifetime(), new SecurityManager(NullLogger<SecurityManager>.Instance),
+            new ServiceDiscoveryClient(NullLogger<ServiceDiscoveryClient>.Instance));
+        var security = new SecurityManager(NullLogger<SecurityManager>.Instance);
+        await using var servicePipe = new ServiceIpcServer(ServiceIpcServer.DefaultPipeName, security.Classify, engine.HandleServiceRequestAsync, security.GetOwnerSid, NullLogger.Instance);
+        servicePipe.Start(default);
+        using var cts = new CancellationTokenSource();
+        using var bridge = new EngineUiBridgeHost(NullLogger.Instance);
+        var shutdown = new TaskCompletionSource<bool>();
+        bridge.ServiceShutdownRequested += () => shutdown.TrySetResult(true);
+
+        var snapshot = bridge.GetLicenseSnapshot();
+        Assert.Equal((true, "ORG-6", false), (snapshot.IsLicensed, snapshot.OrgId, snapshot.NeedsLicenseRegistration));
+        Assert.Equal("ABCD****IJKL", bridge.GetLicenseInfoSnapshot().LicenseKeyMasked);
+
+        await bridge.RunAsync(cts.Token);
+        var port = new Uri(bridge.GetClientPageUrl().Split(new[] { "bridgeWs=" }, StringSplitOptions.None)[1].Replace("%3A", ":").Replace("%2F", "/")).Port;
+        using var http = new HttpClient();
+        Assert.Contains("bratetia-device-hub", await http.GetStringAsync($"http://127.0.0.1:{port}/bridge/"));
+        var options = await http.SendAsync(new HttpRequestMessage(new HttpMethod("OPTIONS"), $"http://127.0.0.1:{port}/bridge/"));
+        Assert.Equal(HttpStatusCode.NoContent, options.StatusCode);
+
+        using var enginePipe = new NamedPipeClientStream(".", BridgePipe, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await enginePipe.ConnectAsync(10000);
+        for (var i = 0; i < 50 && !bridge.IsEngineIpcConnected; i++) await Task.Delay(100);
+
+        Assert.False((await bridge.ForwardClientCommandAsync("Shutdown", "")).Success);
+        var forwarded = await bridge.ForwardClientCommandAsync("getdatabaseinfo", "");
+        Assert.True(forwarded.Success, forwarded.Message);
+        Assert.Equal(IpcCommand.GetDatabaseInfo, JsonSerializer.Deserialize<IpcMessage>(await ReadFrameAsync(enginePipe))!.Command);
+
+        await WriteFrameAsync(enginePipe, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.Shutdown }));
+        Assert.True(await shutdown.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        cts.Cancel();
+    }
+
+    [Fact] // P7: the agent's gate, and its inventory pass into the user's scope.
+    public async Task Agent_GateAndUserInventory()
+    {
+        Assert.Equal(AgentLifecycleAction.Continue, AgentServiceStateGate.Decide(false, ServiceStartState.Unknown, false));
+        Assert.Equal(AgentLifecycleAction.Continue, AgentServiceStateGate.Decide(true, ServiceStartState.Disabled, true));
+        Assert.Equal(AgentLifecycleAction.Exit, AgentServiceStateGate.Decide(false, ServiceStartState.Automatic, true));
+        Assert.Equal(AgentLifecycleAction.Exit, AgentServiceStateGate.Decide(false, ServiceStartState.NotInstalled, false));
+        Assert.Equal(ServiceStartState.Unknown, ServiceControlQuery.QueryStartState(null));
+
+        TestEnvironment.UseFreshDatabase();
+        var path = @"Software\BrateTiaTests\" + Guid.NewGuid().ToString("N");
+        using (var app = Registry.CurrentUser.CreateSubKey(path + @"\Editor"))
+        {
+            app.SetValue("DisplayName", "Editor");
+            app.SetValue("Publisher", "Acme");
+            app.SetValue("DisplayVersion", "2.1");
+        }
+        try
+        {
+            var reporter = new AgentInventoryReporter(NullLogger.Instance, () => Registry.CurrentUser.OpenSubKey(path));
+            Assert.Equal(1, await reporter.ReportOnceAsync(default));
+            var entry = Assert.Single(ScanData.QueryScanEntries());
+            Assert.StartsWith("u-", entry.Scope);
+            Assert.Equal(("Editor", "Acme", "2.1"), (entry.AppName, entry.AppVendor, entry.AppVersion));
+
+            Registry.CurrentUser.DeleteSubKeyTree(path + @"\Editor");
+            Assert.Equal(0, await reporter.ReportOnceAsync(default));
+            Assert.False(Assert.Single(ScanData.QueryScanEntries()).IsInstalled);
+        }
+        finally
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(path, throwOnMissingSubKey: false);
+        }
+    }
+
+    [Fact] // P6: the activation dialog shows LicenseManager's refusal and stays open.
+    public async Task ActivationDialog_ShowsTheRefusal()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+        {
+            return; // Windows Forms needs a display; CI runs the tests under Xvfb.
+        }
+
+        TestEnvironment.UseFreshDatabase(("ApiBase", "http://127.0.0.1:9"));
+        using var dialog = new LicenseDialog(NullLogger.Instance) { LicenseKey = "not-a-key" };
+        Assert.False(await dialog.SaveAsync());
+        Assert.Contains("Invalid license key format", dialog.StatusText);
+        Assert.NotEqual(System.Windows.Forms.DialogResult.OK, dialog.DialogResult);
+    }
+
+    private static async Task WriteFrameAsync(Stream stream, string json)
+    {
+        var body = Encoding.UTF8.GetBytes(json);
+        await stream.WriteAsync(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(body.Length)), 0, 4);
+        await stream.WriteAsync(body, 0, body.Length);
+        await stream.FlushAsync();
+    }
+
+    private static async Task<string> ReadFrameAsync(Stream stream)
+    {
+        async Task<byte[]> ReadExact(int count)
+        {
+            var buffer = new byte[count];
+            for (var offset = 0; offset < count;)
+            {
+                offset += await stream.ReadAsync(buffer, offset, count - offset).WaitAsync(TimeSpan.FromSeconds(10));
+            }
+            return buffer;
+        }
+        var length = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(await ReadExact(4), 0));
+        return Encoding.UTF8.GetString(await ReadExact(length));
+    }
+
+    private sealed class NoLifetime : Microsoft.Extensions.Hosting.IHostApplicationLifetime
+    {
+        public CancellationToken ApplicationStarted => CancellationToken.None;
+        public CancellationToken ApplicationStopping => CancellationToken.None;
+        public CancellationToken ApplicationStopped => CancellationToken.None;
+        public void StopApplication() { }
+    }
+}
