@@ -55,9 +55,9 @@ public class DeviceHubTests
         Assert.False((await bridge.ForwardClientCommandAsync("Shutdown", "")).Success);
         var forwarded = await bridge.ForwardClientCommandAsync("getdatabaseinfo", "");
         Assert.True(forwarded.Success, forwarded.Message);
-        Assert.Equal(IpcCommand.GetDatabaseInfo, JsonSerializer.Deserialize<IpcMessage>(await ReadFrameAsync(enginePipe))!.Command);
+        Assert.Equal(IpcCommand.GetDatabaseInfo, JsonSerializer.Deserialize<IpcMessage>(await PipeFrames.ReadFrameAsync(enginePipe))!.Command);
 
-        await WriteFrameAsync(enginePipe, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.Shutdown }));
+        await PipeFrames.WriteFrameAsync(enginePipe, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.Shutdown }));
         Assert.True(await shutdown.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         cts.Cancel();
     }
@@ -110,36 +110,5 @@ public class DeviceHubTests
         Assert.False(await dialog.SaveAsync());
         Assert.Contains("Invalid license key format", dialog.StatusText);
         Assert.NotEqual(System.Windows.Forms.DialogResult.OK, dialog.DialogResult);
-    }
-
-    private static async Task WriteFrameAsync(Stream stream, string json)
-    {
-        var body = Encoding.UTF8.GetBytes(json);
-        await stream.WriteAsync(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(body.Length)), 0, 4);
-        await stream.WriteAsync(body, 0, body.Length);
-        await stream.FlushAsync();
-    }
-
-    private static async Task<string> ReadFrameAsync(Stream stream)
-    {
-        async Task<byte[]> ReadExact(int count)
-        {
-            var buffer = new byte[count];
-            for (var offset = 0; offset < count;)
-            {
-                offset += await stream.ReadAsync(buffer, offset, count - offset).WaitAsync(TimeSpan.FromSeconds(10));
-            }
-            return buffer;
-        }
-        var length = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(await ReadExact(4), 0));
-        return Encoding.UTF8.GetString(await ReadExact(length));
-    }
-
-    private sealed class NoLifetime : Microsoft.Extensions.Hosting.IHostApplicationLifetime
-    {
-        public CancellationToken ApplicationStarted => CancellationToken.None;
-        public CancellationToken ApplicationStopping => CancellationToken.None;
-        public CancellationToken ApplicationStopped => CancellationToken.None;
-        public void StopApplication() { }
     }
 }

@@ -131,7 +131,7 @@ public class EngineTests
         }
     }
 
-    private static EngineOrchestrator NewOrchestrator() => new(NullLogger.Instance, new StubLifetime(),
+    private static EngineOrchestrator NewOrchestrator() => new(NullLogger.Instance, new NoLifetime(),
         new SecurityManager(NullLogger<SecurityManager>.Instance), new ServiceDiscoveryClient(NullLogger<ServiceDiscoveryClient>.Instance))
     {
         ServicePipeName = "BrateTia.Test." + Guid.NewGuid().ToString("N"),
@@ -145,13 +145,5 @@ public class EngineTests
             await Task.Delay(100);
         }
         Assert.True(condition());
-    }
-
-    private sealed class StubLifetime : IHostApplicationLifetime
-    {
-        public CancellationToken ApplicationStarted => CancellationToken.None;
-        public CancellationToken ApplicationStopping => CancellationToken.None;
-        public CancellationToken ApplicationStopped => CancellationToken.None;
-        public void StopApplication() { }
     }
 }

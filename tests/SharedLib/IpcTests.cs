@@ -85,13 +85,13 @@ public class IpcTests
         {
             using var client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
             await client.ConnectAsync(5000);
-            await WriteFrameAsync(client, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.ProcessInventory, Parameter = "{}" }));
+            await PipeFrames.WriteFrameAsync(client, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.ProcessInventory, Parameter = "{}" }));
             var message = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(IpcCommand.ProcessInventory, message.Command);
 
             Assert.True(IpcManager.IsConnected);
             Assert.True(await IpcManager.SendAsync(new IpcMessage { Command = IpcCommand.Shutdown }));
-            var reply = JsonSerializer.Deserialize<IpcMessage>(await ReadFrameAsync(client))!;
+            var reply = JsonSerializer.Deserialize<IpcMessage>(await PipeFrames.ReadFrameAsync(client))!;
             Assert.Equal(IpcCommand.Shutdown, reply.Command);
         }
         finally
@@ -99,28 +99,5 @@ public class IpcTests
             IpcManager.Stop();
             cts.Cancel();
         }
-    }
-
-    private static async Task WriteFrameAsync(Stream stream, string json)
-    {
-        var body = Encoding.UTF8.GetBytes(json);
-        await stream.WriteAsync(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(body.Length)), 0, 4);
-        await stream.WriteAsync(body, 0, body.Length);
-        await stream.FlushAsync();
-    }
-
-    private static async Task<string> ReadFrameAsync(Stream stream)
-    {
-        async Task<byte[]> ReadExact(int count)
-        {
-            var buffer = new byte[count];
-            for (var offset = 0; offset < count;)
-            {
-                offset += await stream.ReadAsync(buffer, offset, count - offset).WaitAsync(TimeSpan.FromSeconds(10));
-            }
-            return buffer;
-        }
-        var length = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(await ReadExact(4), 0));
-        return Encoding.UTF8.GetString(await ReadExact(length));
     }
 }
