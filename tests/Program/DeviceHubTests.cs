@@ -97,6 +97,50 @@ public class DeviceHubTests
         }
     }
 
+    [Fact] // P6: the Device Hub window loads the page, answers its messages and closes on request.
+    public void DeviceHubWindow_LoadsThePageAndAnswersItsMessages()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+        {
+            return; // Windows Forms needs a display; CI runs the tests under Xvfb.
+        }
+
+        TestEnvironment.UseFreshDatabase();
+        using var page = new LocalHttpServer(_ => new LocalHttpServer.Reply(200, "<html>Device Hub</html>"));
+        var pageUrl = page.BaseUrl + "/device";
+        var forwarded = new List<string>();
+        using var form = new ClientDeviceHostForm(pageUrl, (true, "ORG-6", "dev-6", "jwt"),
+            new EngineUiBridgeHost.LicenseInfoSnapshot("ORG-6", "ORG-6", "Business", "", "ABCD****IJKL", true),
+            (command, _) => { forwarded.Add(command); return Task.FromResult((true, "Request sent.", command)); },
+            () => Task.FromResult((true, 0, "ready")), () => true);
+        form.Show();
+        var web = form.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().Single();
+        Pump(() => web.CoreWebView2 is not null && page.Requests.Count > 0);
+        var posted = web.CoreWebView2!.PostedMessages;
+
+        web.CoreWebView2.RaiseWebMessage(pageUrl, """{ "type": "msec-client-ready" }""");
+        Pump(() => posted.Any(m => m.Contains("msec-device-context")));
+        Assert.Contains(posted, m => m.Contains("ABCD****IJKL"));
+
+        web.CoreWebView2.RaiseWebMessage("http://elsewhere.example", """{ "type": "msec-client-command", "command": "HealthStatus" }""");
+        web.CoreWebView2.RaiseWebMessage(pageUrl, """{ "type": "msec-client-command", "command": "GetDatabaseInfo" }""");
+        Pump(() => posted.Any(m => m.Contains("msec-client-command-ack")));
+        Assert.Equal(new[] { "GetDatabaseInfo" }, forwarded);
+
+        web.CoreWebView2.RaiseWebMessage(pageUrl, """{ "type": "host-close" }""");
+        Pump(() => !form.Visible || form.IsDisposed);
+    }
+
+    private static void Pump(Func<bool> done)
+    {
+        for (var i = 0; i < 300 && !done(); i++)
+        {
+            System.Windows.Forms.Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        Assert.True(done());
+    }
+
     [Fact] // P6: the activation dialog shows LicenseManager's refusal and stays open.
     public async Task ActivationDialog_ShowsTheRefusal()
     {
