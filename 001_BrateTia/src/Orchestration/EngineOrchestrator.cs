@@ -134,7 +134,7 @@ public sealed class EngineOrchestrator : IDisposable
     public async Task RunHeartbeatCycleAsync(CancellationToken token)
     {
         var (orgId, _, _) = LicenseManager.GetTelemetryInfo();
-        var deviceId = MetaData.GetValue("DeviceId").TextValue ?? DeviceIdProvider.GetStableDeviceId(_logger);
+        var deviceId = LicenseManager.GetDeviceIdFromMetadata();
         var ok = await _heartbeat!.RefreshAsync(orgId, deviceId, _clientVersion, token);
         _logger.LogInformation("[Engine] Heartbeat {Result}; state {State}; next in {Interval}s",
             ok ? "accepted" : "not accepted", _heartbeat.DeviceState ?? "(none)", _heartbeat.HeartbeatIntervalSeconds);
@@ -243,7 +243,7 @@ public sealed class EngineOrchestrator : IDisposable
             var aggregate = JsonSerializer.Deserialize<ProcessSampleAggregate>(message.Parameter);
             if (aggregate is not null)
             {
-                var deviceId = MetaData.GetValue("DeviceId").TextValue ?? DeviceIdProvider.GetStableDeviceId(_logger);
+                var deviceId = LicenseManager.GetDeviceIdFromMetadata();
                 _telemetry?.AddPerfEntities(new object[]
                 {
                     new

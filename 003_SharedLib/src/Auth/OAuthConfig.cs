@@ -31,7 +31,7 @@ public static class OAuthConfig
         public string? GetClientSecret() => AppConfig.Get(_settingsPrefix + "ClientSecret");
     }
 
-    /// <summary>Built from the settings as they are when first read.</summary>
+    /// <summary>Built from the current settings on each read, so a changed setting takes effect.</summary>
     public static IReadOnlyDictionary<string, Provider> Providers => new Dictionary<string, Provider>(StringComparer.OrdinalIgnoreCase)
     {
         ["google"] = new Provider("Google",

@@ -987,7 +987,7 @@ public static class LicenseManager
         return (tenant, key, lic.UserEmail);
     }
 
-    private static string GetDeviceIdFromMetadata()
+    public static string GetDeviceIdFromMetadata()
     {
         try
         {

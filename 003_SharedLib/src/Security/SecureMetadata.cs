@@ -19,6 +19,7 @@ public static class SecureMetadata
     private const string KeyFileName = "metadata.key";
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("BrateTia.SecureMetadata");
     private static readonly object KeyGate = new();
+    private static (string Path, byte[] EncryptionKey, byte[] MacKey)? _keys; // read once per key file
 
     public static (long? IntValue, string? TextValue) GetValueSecure(string key, SqliteConnection? connection = null)
     {
@@ -95,6 +96,11 @@ public static class SecureMetadata
         lock (KeyGate)
         {
             var path = Path.Combine(AppDataUtils.GetDataDirectory(), KeyFileName);
+            if (_keys is { } cached && cached.Path == path)
+            {
+                return (cached.EncryptionKey, cached.MacKey);
+            }
+
             if (!File.Exists(path))
             {
                 var fresh = new byte[64];
@@ -106,7 +112,8 @@ public static class SecureMetadata
             }
 
             var key = File.ReadAllBytes(path);
-            return (key.Take(32).ToArray(), key.Skip(32).Take(32).ToArray());
+            _keys = (path, key.Take(32).ToArray(), key.Skip(32).Take(32).ToArray());
+            return (_keys.Value.EncryptionKey, _keys.Value.MacKey);
         }
     }
 }

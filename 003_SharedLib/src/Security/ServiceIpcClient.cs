@@ -1,14 +1,12 @@
 using System.IO.Pipes;
-using System.Net;
-using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 
 namespace SharedLib.Security;
 
 /// <summary>
-/// Sends one request to <see cref="ServiceIpcServer"/> and reads its one response, with the
-/// server's framing: a 4-byte big-endian length, then UTF-8 JSON.
+/// Sends one request to <see cref="ServiceIpcServer"/> and reads its one response, framed by the
+/// server's own message reader and writer.
 /// </summary>
 public sealed class ServiceIpcClient
 {
@@ -32,13 +30,9 @@ public sealed class ServiceIpcClient
             using var pipe = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             await pipe.ConnectAsync((int)timeout.TotalMilliseconds, cts.Token).ConfigureAwait(false);
 
-            var body = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(message));
-            await pipe.WriteAsync(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(body.Length)), 0, 4, cts.Token).ConfigureAwait(false);
-            await pipe.WriteAsync(body, 0, body.Length, cts.Token).ConfigureAwait(false);
-            await pipe.FlushAsync(cts.Token).ConfigureAwait(false);
-
-            var length = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(await ReadExactAsync(pipe, 4, cts.Token).ConfigureAwait(false), 0));
-            var json = Encoding.UTF8.GetString(await ReadExactAsync(pipe, length, cts.Token).ConfigureAwait(false));
+            await ServiceIpcServer.WriteMessageAsync(pipe, JsonSerializer.Serialize(message), cts.Token).ConfigureAwait(false);
+            var json = await ServiceIpcServer.ReadMessageAsync(pipe, cts.Token).ConfigureAwait(false)
+                ?? throw new EndOfStreamException("The service closed the pipe.");
             return JsonSerializer.Deserialize<IpcResponse>(json) ?? IpcResponse.Fail("Empty response.");
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
@@ -46,21 +40,6 @@ public sealed class ServiceIpcClient
             _logger.LogWarning("[ServiceIpcClient] {Command} failed: {Error}", message.Command, ex.Message);
             return IpcResponse.Fail($"Service unreachable: {ex.Message}");
         }
-    }
-
-    private static async Task<byte[]> ReadExactAsync(Stream stream, int count, CancellationToken token)
-    {
-        var buffer = new byte[count];
-        for (var offset = 0; offset < count;)
-        {
-            var read = await stream.ReadAsync(buffer, offset, count - offset, token).ConfigureAwait(false);
-            if (read == 0)
-            {
-                throw new EndOfStreamException("The service closed the pipe.");
-            }
-            offset += read;
-        }
-        return buffer;
     }
 }
 

@@ -292,7 +292,7 @@ public sealed class ServiceIpcServer : IAsyncDisposable
         _cts?.Dispose();
     }
 
-    private static async Task WriteMessageAsync(PipeStream pipe, string message, CancellationToken token)
+    internal static async Task WriteMessageAsync(PipeStream pipe, string message, CancellationToken token)
     {
         byte[] messageBytes = Encoding.UTF8.GetBytes(message);
         byte[] lengthPrefix = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(messageBytes.Length));
@@ -302,7 +302,7 @@ public sealed class ServiceIpcServer : IAsyncDisposable
         await pipe.FlushAsync(token).ConfigureAwait(false);
     }
 
-    private static async Task<string?> ReadMessageAsync(PipeStream pipe, CancellationToken token)
+    internal static async Task<string?> ReadMessageAsync(PipeStream pipe, CancellationToken token)
     {
         byte[] lengthBytes = await ReadExactAsync(pipe, 4, token).ConfigureAwait(false);
         if (lengthBytes.Length < 4)
