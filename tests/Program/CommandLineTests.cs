@@ -1,3 +1,7 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
 using BrateTia.Services.Diagnostics;
 using BrateTia.Tests.Support;
 using SharedLib.DataTables.Diag;
@@ -11,11 +15,12 @@ public class CommandLineTests
         """{ "success": true, "data": { "isValid": false, "status": "REFUSED", "message": "The licence server refused this licence." } }"""));
 
     /// <summary>A fresh database and the local appsettings.json beside the program that Main reads.</summary>
-    private static string UseSettings(string apiBase)
+    private static string UseSettings(string apiBase, string? signInBase = null)
     {
         var folder = TestEnvironment.UseFreshDatabase(("ApiBase", apiBase));
+        var google = new { AuthUrl = signInBase + "/authorize", TokenUrl = signInBase + "/token" };
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"),
-            System.Text.Json.JsonSerializer.Serialize(new { ApiBase = apiBase, DataDirectory = folder }));
+            System.Text.Json.JsonSerializer.Serialize(new { ApiBase = apiBase, DataDirectory = folder, OAuth = new { Google = google } }));
         return folder;
     }
 
@@ -45,6 +50,47 @@ public class CommandLineTests
         Assert.Equal(1, exit);
         Assert.Contains("The licence server refused this licence.", output);
         Assert.Single(api.Requests);
+    }
+
+    [Fact] // P4b: the program runs as its own process; Mono's debug log names the address it could not open, and the test plays the browser
+    public void SetLicense_PersonalSignInThroughTheBrowserCallbackThenTheServerRefuses()
+    {
+        using var api = RefusingApi();
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var signInPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        UseSettings(api.BaseUrl, $"http://127.0.0.1:{signInPort}");
+        var stubs = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs");
+        using var signIn = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(stubs, "sign-in", "sign_in.py")}\" {signInPort} ana@example.test")
+            { UseShellExecute = false, RedirectStandardError = true })!;
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "BrateTia.exe")}\" --set-license Personal")
+            { UseShellExecute = false, RedirectStandardOutput = true };
+        start.EnvironmentVariables["MONO_LOG_LEVEL"] = "debug";
+        start.EnvironmentVariables["MONO_LOG_MASK"] = "io-layer-process";
+        using var program = Process.Start(start)!;
+        try
+        {
+            const string unopened = "Couldn't find executable ";
+            string? line;
+            while ((line = program.StandardOutput.ReadLine()) != null && !line.Contains(unopened + "http")) { }
+            var authorize = line!.Substring(line.IndexOf(unopened) + unopened.Length);
+            Assert.StartsWith($"http://127.0.0.1:{signInPort}/authorize?", authorize);
+
+            using var browser = new HttpClient();
+            Assert.Contains("Authentication Successful", browser.GetStringAsync(authorize).GetAwaiter().GetResult());
+            var output = program.StandardOutput.ReadToEnd();
+            program.WaitForExit();
+
+            Assert.Equal(1, program.ExitCode);
+            Assert.Contains("Personal license authentication failed: The licence server refused this licence.", output);
+            Assert.Contains("\"Personal\"", Assert.Single(api.Requests).Body);
+        }
+        finally
+        {
+            if (!program.HasExited) program.Kill();
+            signIn.Kill();
+        }
     }
 
     [Fact]
