@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using System.Reflection;
 using System.Text.Json;
 using BrateTia.Orchestration;
@@ -9,10 +10,12 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using SharedLib;
+using SharedLib.Database;
 using SharedLib.Helpers;
 using SharedLib.Platform;
 using SharedLib.Security;
 using SharedLib.SystemInfo;
+using SharedLib.Telemetry;
 
 namespace BrateTia.Tests.Program;
 
@@ -115,6 +118,50 @@ public class EngineTests
         Assert.False((await orchestrator.HandleServiceRequestAsync(new IpcMessage { Command = IpcCommand.Shutdown }, caller, default)).Success);
     }
 
+    [Fact] // P6 + P7: on the bridge pipe the engine answers the Device Hub and takes the agent's process aggregates into its next telemetry flush.
+    public async Task Orchestrator_AnswersTheBridgeAndFlushesProcessAggregates()
+    {
+        using var heartbeatHeld = new ManualResetEventSlim();
+        string? sas = null;
+        using var api = new LocalHttpServer(r =>
+        {
+            if (r.PathAndQuery.StartsWith("/Performance")) return new LocalHttpServer.Reply(204);
+            if (!r.PathAndQuery.EndsWith("/heartbeat")) return new LocalHttpServer.Reply(404);
+            heartbeatHeld.Wait(TimeSpan.FromSeconds(20));
+            var payload = new { heartbeatIntervalSeconds = 60, telemetryEnabled = true, sasUrls = new { performance = sas } };
+            return new LocalHttpServer.Reply(200, JsonSerializer.Serialize(new { success = true, data = new { deviceState = "ACTIVE",
+                commands = new[] { new { commandId = "cfg", commandType = "Configuration", payload } } } }));
+        });
+        sas = api.BaseUrl + "/Performance?tn=Performance&sig=abc";
+        TestEnvironment.UseFreshDatabase(("ApiBase", api.BaseUrl));
+        SecureMetadata.UpdateValueSecure("Device_AuthToken", null, "token");
+        var orchestrator = NewOrchestrator();
+        using var bridge = new NamedPipeServerStream(orchestrator.BridgePipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
+        await orchestrator.StartAsync(default);
+        try
+        {
+            await bridge.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(20));
+            var aggregate = new ProcessSampleAggregate { ProcessName = "notepad", PID = 42, CpuAvg = 1.5, SampleCount = 4, WindowEnd = DateTime.UtcNow };
+            await PipeFrames.WriteFrameAsync(bridge, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.ProcessInventory, Parameter = JsonSerializer.Serialize(aggregate) }));
+            await PipeFrames.WriteFrameAsync(bridge, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.GetDatabaseInfo }));
+
+            var answer = JsonSerializer.Deserialize<IpcMessage>(await PipeFrames.ReadFrameAsync(bridge))!;
+            Assert.Equal(IpcCommand.GetDatabaseInfo, answer.Command);
+            Assert.True(JsonSerializer.Deserialize<DatabaseStatistics>(answer.Parameter)!.DiagDatabaseInitialized);
+
+            heartbeatHeld.Set();
+            await WaitUntil(() => api.Requests.Any(r => r.PathAndQuery.StartsWith("/Performance")), () => string.Join(", ", api.Requests.Select(r => r.PathAndQuery)));
+            var row = JsonDocument.Parse(api.Requests.First(r => r.PathAndQuery.StartsWith("/Performance")).Body).RootElement;
+            Assert.Equal(("notepad", 4), (row.GetProperty("ProcessName").GetString(), row.GetProperty("SampleCount").GetInt32()));
+        }
+        finally
+        {
+            heartbeatHeld.Set();
+            await orchestrator.StopAsync(default);
+        }
+    }
+
     [Fact] // P3: a second engine start sees the first; the Device Hub's role mutex tells whether to launch it.
     public void SecondLaunch_DetectsTheRunningEngineAndDeviceHub()
     {
@@ -138,12 +185,12 @@ public class EngineTests
         BridgePipeName = "BrateTia.Test." + Guid.NewGuid().ToString("N"),
     };
 
-    private static async Task WaitUntil(Func<bool> condition)
+    private static async Task WaitUntil(Func<bool> condition, Func<string>? seen = null)
     {
         for (var i = 0; i < 200 && !condition(); i++)
         {
             await Task.Delay(100);
         }
-        Assert.True(condition());
+        Assert.True(condition(), seen?.Invoke());
     }
 }
