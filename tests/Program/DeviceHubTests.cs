@@ -126,6 +126,8 @@ public class DeviceHubTests
         web.CoreWebView2.RaiseWebMessage(pageUrl, """{ "type": "msec-client-command", "command": "GetDatabaseInfo" }""");
         Pump(() => posted.Any(m => m.Contains("msec-client-command-ack")));
         Assert.Equal(new[] { "GetDatabaseInfo" }, forwarded);
+        web.CoreWebView2.RaiseWebMessage(pageUrl, """{ "type": "msec-start-server" }""");
+        Pump(() => posted.Any(m => m.Contains("msec-start-server-ack") && m.Contains("\"accepted\":true")));
 
         web.CoreWebView2.RaiseWebMessage(pageUrl, """{ "type": "host-close" }""");
         Pump(() => !form.Visible || form.IsDisposed);
