@@ -5,7 +5,7 @@ It signs in one user, named on the command line, without asking:
   GET  /authorize   records the code challenge and redirects to the loopback redirect_uri with a code
   POST /token       exchanges that code once, when code_verifier matches the challenge and redirect_uri
                     and client_id match, for an access token, a refresh token and an unsigned ID token
-                    carrying the user's e-mail and name
+                    carrying the user's e-mail and name; a refresh token it issued gets a new access token
 Point the program at it with the settings OAuth:Google:AuthUrl = http://127.0.0.1:<port>/authorize
 and OAuth:Google:TokenUrl = http://127.0.0.1:<port>/token.
 Usage: python3 stubs/sign-in/sign_in.py [port] [email]   (default 5081, user@example.test; bound to 127.0.0.1)
@@ -21,6 +21,7 @@ from urllib.parse import parse_qs, urlencode, urlsplit
 
 EMAIL = "user@example.test"
 CODES = {}  # code -> the authorisation request it answers
+REFRESH = {}  # refresh token -> the client it was issued to
 
 
 def b64url(data):
@@ -64,6 +65,11 @@ class Handler(BaseHTTPRequestHandler):
         form = {k: v[0] for k, v in parse_qs(self.rfile.read(length).decode()).items()}
         if urlsplit(self.path).path != "/token":
             return self._reply(404, {"error": "not_found"})
+        if form.get("grant_type") == "refresh_token":
+            if REFRESH.get(form.get("refresh_token")) != form.get("client_id"):
+                return self._reply(400, {"error": "invalid_grant"})
+            return self._reply(200, {"access_token": secrets.token_urlsafe(32), "id_token": id_token(form.get("client_id")),
+                                     "token_type": "Bearer", "expires_in": 3600})
         request = CODES.pop(form.get("code", ""), None)
         if form.get("grant_type") != "authorization_code" or request is None:
             return self._reply(400, {"error": "invalid_grant"})
@@ -71,7 +77,9 @@ class Handler(BaseHTTPRequestHandler):
             return self._reply(400, {"error": "invalid_client"})
         if b64url(hashlib.sha256(form.get("code_verifier", "").encode()).digest()) != request["code_challenge"]:
             return self._reply(400, {"error": "invalid_grant", "error_description": "code_verifier does not match"})
-        return self._reply(200, {"access_token": secrets.token_urlsafe(32), "refresh_token": secrets.token_urlsafe(32),
+        refresh_token = secrets.token_urlsafe(32)
+        REFRESH[refresh_token] = request.get("client_id")
+        return self._reply(200, {"access_token": secrets.token_urlsafe(32), "refresh_token": refresh_token,
                                  "id_token": id_token(request.get("client_id")), "token_type": "Bearer",
                                  "expires_in": 3600, "scope": request.get("scope", "")})
 

@@ -5,6 +5,7 @@ using SharedLib.Diagnostics;
 using SharedLib.Helpers;
 using SharedLib.License;
 using SharedLib.Platform;
+using SharedLib.Security;
 using SharedLib.SystemInfo;
 
 namespace BrateTia.Tests.SharedLib;
@@ -42,14 +43,20 @@ public class LicenseTests
     }
 
     [Fact]
-    public async Task LicenseManager_PersonalValidationAndRenewalWithoutTokens()
+    public async Task LicenseManager_PersonalValidationAndTokenRefresh()
     {
         using var server = RefusingLicenseServer();
-        TestEnvironment.UseFreshDatabase(("ApiBase", server.BaseUrl));
+        using var signIn = new LocalHttpServer(_ => new LocalHttpServer.Reply(200, """{ "access_token": "fresh-access" }"""));
+        TestEnvironment.UseFreshDatabase(("ApiBase", server.BaseUrl), ("OAuth:Google:TokenUrl", signIn.BaseUrl + "/token"));
         var personal = await LicenseManager.ValidatePersonalLicenseAsync("jane@mail.example", "access-token");
         Assert.False(personal.IsValid);
         Assert.Equal("License key not recognised.", personal.ErrorMessage);
-        Assert.Null(await LicenseManager.TryRefreshPersonalLicenseTokenAsync());
+        Assert.Null(await LicenseManager.TryRefreshPersonalLicenseTokenAsync()); // no refresh token stored
+        Assert.Empty(signIn.Requests);
+
+        SecureMetadata.UpdateValueSecure("OAuth_RefreshToken", null, "refresh-1");
+        Assert.Equal("fresh-access", await LicenseManager.TryRefreshPersonalLicenseTokenAsync());
+        Assert.StartsWith("grant_type=refresh_token&refresh_token=refresh-1&client_id=", Assert.Single(signIn.Requests).Body);
     }
 
     [Fact]
