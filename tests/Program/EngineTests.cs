@@ -142,6 +142,7 @@ public class EngineTests
         try
         {
             await bridge.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(20));
+            await WaitUntil(() => api.Requests.Any(r => r.PathAndQuery.EndsWith("/heartbeat")), () => string.Join(", ", api.Requests.Select(r => r.PathAndQuery)));
             var aggregate = new ProcessSampleAggregate { ProcessName = "notepad", PID = 42, CpuAvg = 1.5, SampleCount = 4, WindowEnd = DateTime.UtcNow };
             await PipeFrames.WriteFrameAsync(bridge, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.ProcessInventory, Parameter = JsonSerializer.Serialize(aggregate) }));
             await PipeFrames.WriteFrameAsync(bridge, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.GetDatabaseInfo }));
