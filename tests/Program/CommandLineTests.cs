@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using BrateTia.Services.Diagnostics;
 using BrateTia.Tests.Support;
 using SharedLib.DataTables.Diag;
@@ -56,10 +54,7 @@ public class CommandLineTests
     public void SetLicense_PersonalSignInThroughTheBrowserCallbackThenTheServerRefuses()
     {
         using var api = RefusingApi();
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var signInPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var signInPort = LocalHttpServer.FreePort();
         UseSettings(api.BaseUrl, $"http://127.0.0.1:{signInPort}");
         var stubs = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs");
         using var signIn = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(stubs, "sign-in", "sign_in.py")}\" {signInPort} ana@example.test")

@@ -133,6 +133,7 @@ public class EngineTests
                 commands = new[] { new { commandId = "cfg", commandType = "Configuration", payload } } } }));
         });
         sas = api.BaseUrl + "/Performance?tn=Performance&sig=abc";
+        string Seen() => string.Join(", ", api.Requests.Select(r => r.PathAndQuery));
         TestEnvironment.UseFreshDatabase(("ApiBase", api.BaseUrl));
         SecureMetadata.UpdateValueSecure("Device_AuthToken", null, "token");
         var orchestrator = NewOrchestrator();
@@ -142,7 +143,7 @@ public class EngineTests
         try
         {
             await bridge.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(20));
-            await WaitUntil(() => api.Requests.Any(r => r.PathAndQuery.EndsWith("/heartbeat")), () => string.Join(", ", api.Requests.Select(r => r.PathAndQuery)));
+            await WaitUntil(() => api.Requests.Any(r => r.PathAndQuery.EndsWith("/heartbeat")), Seen);
             var aggregate = new ProcessSampleAggregate { ProcessName = "notepad", PID = 42, CpuAvg = 1.5, SampleCount = 4, WindowEnd = DateTime.UtcNow };
             await PipeFrames.WriteFrameAsync(bridge, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.ProcessInventory, Parameter = JsonSerializer.Serialize(aggregate) }));
             await PipeFrames.WriteFrameAsync(bridge, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.GetDatabaseInfo }));
@@ -152,7 +153,7 @@ public class EngineTests
             Assert.True(JsonSerializer.Deserialize<DatabaseStatistics>(answer.Parameter)!.DiagDatabaseInitialized);
 
             heartbeatHeld.Set();
-            await WaitUntil(() => api.Requests.Any(r => r.PathAndQuery.StartsWith("/Performance")), () => string.Join(", ", api.Requests.Select(r => r.PathAndQuery)));
+            await WaitUntil(() => api.Requests.Any(r => r.PathAndQuery.StartsWith("/Performance")), Seen);
             var row = JsonDocument.Parse(api.Requests.First(r => r.PathAndQuery.StartsWith("/Performance")).Body).RootElement;
             Assert.Equal(("notepad", 4), (row.GetProperty("ProcessName").GetString(), row.GetProperty("SampleCount").GetInt32()));
         }
