@@ -393,6 +393,15 @@ public class Program
                 isIpcServerRunning,
                 LogUiBridgeEvent);
 
+            // A shutdown from the service (or Ctrl+C) closes the window on its own thread.
+            using var closeOnCancel = cts.Token.Register(() =>
+            {
+                if (form.IsHandleCreated)
+                {
+                    form.BeginInvoke(new Action(form.Close));
+                }
+            });
+
             System.Windows.Forms.Application.Run(form);
 
             // When the host window closes and the bridge had no connected viewers, surface

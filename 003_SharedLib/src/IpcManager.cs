@@ -247,6 +247,10 @@ namespace SharedLib
 
         private static async Task RunConnectedLoopAsync(PipeStream pipe, CancellationToken token)
         {
+            // Both loops belong to this connection and end with it.
+            using var connection = CancellationTokenSource.CreateLinkedTokenSource(token);
+            token = connection.Token;
+
             // Spawn concurrent tasks for receive and send - enables persistent back-and-forth communication
             // These tasks run until the pipe disconnects or operations error out
             var receiveTask = Task.Run(async () =>
@@ -257,6 +261,12 @@ namespace SharedLib
                     {
                         // Always listen - this enables bidirectional communication
                         var msg = await ReadMessageAsync(pipe, token);
+                        if (msg is null)
+                        {
+                            _logger?.LogInformation("IPC peer closed pipe {PipeName}", _pipeName);
+                            break;
+                        }
+
                         if (!string.IsNullOrEmpty(msg) && _messageHandler != null)
                         {
                             try
@@ -344,6 +354,7 @@ namespace SharedLib
 
             // Wait for either task to finish (error or cancel) - then clean up and reconnect
             await Task.WhenAny(receiveTask, sendTask);
+            connection.Cancel();
 
             _isConnected = false;
             _logger?.LogDebug("Connection loop ended, connection state cleared");

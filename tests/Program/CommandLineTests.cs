@@ -13,12 +13,12 @@ public class CommandLineTests
         """{ "success": true, "data": { "isValid": false, "status": "REFUSED", "message": "The licence server refused this licence." } }"""));
 
     /// <summary>A fresh database and the local appsettings.json beside the program that Main reads.</summary>
-    private static string UseSettings(string apiBase, string? signInBase = null)
+    internal static string UseSettings(string apiBase, string? signInBase = null)
     {
         var folder = TestEnvironment.UseFreshDatabase(("ApiBase", apiBase));
         var google = new { AuthUrl = signInBase + "/authorize", TokenUrl = signInBase + "/token" };
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"),
-            System.Text.Json.JsonSerializer.Serialize(new { ApiBase = apiBase, DataDirectory = folder, OAuth = new { Google = google } }));
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), System.Text.Json.JsonSerializer.Serialize(
+            new { ApiBase = apiBase, DeviceHubPageUrl = apiBase + "/device", DataDirectory = folder, OAuth = new { Google = google } }));
         return folder;
     }
 

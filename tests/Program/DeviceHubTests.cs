@@ -26,12 +26,7 @@ public class DeviceHubTests
     public async Task Bridge_ServesStatusForwardsAllowedCommandsAndEndsOnShutdown()
     {
         TestEnvironment.UseFreshDatabase();
-        LicenseManager.SetLicense(key: "ABCD-EFGH-IJKL", orgId: "ORG-6", authToken: "jwt"); // behind the licence check
-        var engine = new EngineOrchestrator(NullLogger.Instance, new NoLifetime(), new SecurityManager(NullLogger<SecurityManager>.Instance),
-            new ServiceDiscoveryClient(NullLogger<ServiceDiscoveryClient>.Instance));
-        var security = new SecurityManager(NullLogger<SecurityManager>.Instance);
-        await using var servicePipe = new ServiceIpcServer(ServiceIpcServer.DefaultPipeName, security.Classify, engine.HandleServiceRequestAsync, security.GetOwnerSid, NullLogger.Instance);
-        servicePipe.Start(default);
+        await using var servicePipe = ServeLicensedDevice();
         using var cts = new CancellationTokenSource();
         using var bridge = new EngineUiBridgeHost(NullLogger.Instance);
         var shutdown = new TaskCompletionSource<bool>();
@@ -60,6 +55,49 @@ public class DeviceHubTests
         await PipeFrames.WriteFrameAsync(enginePipe, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.Shutdown }));
         Assert.True(await shutdown.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         cts.Cancel();
+    }
+
+    /// <summary>The engine's service pipe, on a device licensed behind the licence check.</summary>
+    private static ServiceIpcServer ServeLicensedDevice()
+    {
+        LicenseManager.SetLicense(key: "ABCD-EFGH-IJKL", orgId: "ORG-6", authToken: "jwt");
+        var engine = new EngineOrchestrator(NullLogger.Instance, new NoLifetime(), new SecurityManager(NullLogger<SecurityManager>.Instance),
+            new ServiceDiscoveryClient(NullLogger<ServiceDiscoveryClient>.Instance));
+        var security = new SecurityManager(NullLogger<SecurityManager>.Instance);
+        var servicePipe = new ServiceIpcServer(ServiceIpcServer.DefaultPipeName, security.Classify, engine.HandleServiceRequestAsync, security.GetOwnerSid, NullLogger.Instance);
+        servicePipe.Start(default);
+        return servicePipe;
+    }
+
+    [Fact] // P6: the Device Hub runs as its own process with its window open; the engine's Shutdown on the bridge pipe ends it.
+    public async Task DeviceHubMode_EndsOnTheEnginesShutdown()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+        {
+            return; // Windows Forms needs a display; CI runs the tests under Xvfb.
+        }
+
+        using var page = new LocalHttpServer(_ => new LocalHttpServer.Reply(200, "<html>Device Hub</html>"));
+        CommandLineTests.UseSettings(page.BaseUrl);
+        await using var servicePipe = ServeLicensedDevice();
+        using var hub = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
+            $"\"{Path.Combine(AppContext.BaseDirectory, "BrateTia.exe")}\" --ui-bridge") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = hub.StandardOutput.ReadToEndAsync();
+        try
+        {
+            for (var i = 0; i < 300 && !page.Requests.Any(r => r.PathAndQuery.StartsWith("/device")); i++) await Task.Delay(100);
+            using var enginePipe = new NamedPipeClientStream(".", BridgePipe, PipeDirection.InOut, PipeOptions.Asynchronous);
+            await enginePipe.ConnectAsync(10000);
+            await PipeFrames.WriteFrameAsync(enginePipe, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.Shutdown }));
+
+            Assert.True(hub.WaitForExit(30000), "the Device Hub stayed up after the engine's Shutdown");
+            Assert.Equal(0, hub.ExitCode);
+            Assert.Contains("Service requested shutdown", await output);
+        }
+        finally
+        {
+            if (!hub.HasExited) hub.Kill();
+        }
     }
 
     [Fact] // P7: the agent's gate, and its inventory pass into the user's scope.

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.IO.Pipes;
 using System.Net;
 using System.Text;
@@ -74,25 +75,50 @@ public class IpcTests
         Assert.True(ServiceIpcAuthorizer.Authorize(IpcCommandCategory.LicenseWrite, null, owner).Allowed);
     }
 
-    [Fact] // S18
+    [Fact] // S18: when the client goes, the server ends that connection and the next client gets the next message.
     public async Task IpcManager_ServerExchangesFramedMessagesWithAClient()
     {
         var pipe = UniquePipe();
-        var received = new TaskCompletionSource<IpcMessage>();
+        var received = new BlockingCollection<IpcMessage>();
         using var cts = new CancellationTokenSource();
-        _ = IpcManager.StartAsync(m => { received.TrySetResult(m); return Task.CompletedTask; }, cts.Token, TestEnvironment.Logger, isServer: true, pipeName: pipe);
+        _ = IpcManager.StartAsync(m => { received.Add(m); return Task.CompletedTask; }, cts.Token, TestEnvironment.Logger, isServer: true, pipeName: pipe);
+        var inventory = JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.ProcessInventory, Parameter = "{}" });
         try
         {
-            using var client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
-            await client.ConnectAsync(5000);
-            await PipeFrames.WriteFrameAsync(client, JsonSerializer.Serialize(new IpcMessage { Command = IpcCommand.ProcessInventory, Parameter = "{}" }));
-            var message = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
-            Assert.Equal(IpcCommand.ProcessInventory, message.Command);
+            using (var client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous))
+            {
+                await client.ConnectAsync(5000);
+                await PipeFrames.WriteFrameAsync(client, inventory);
+                Assert.True(received.TryTake(out var message, TimeSpan.FromSeconds(10)));
+                Assert.Equal(IpcCommand.ProcessInventory, message.Command);
 
-            Assert.True(IpcManager.IsConnected);
-            Assert.True(await IpcManager.SendAsync(new IpcMessage { Command = IpcCommand.Shutdown }));
-            var reply = JsonSerializer.Deserialize<IpcMessage>(await PipeFrames.ReadFrameAsync(client))!;
-            Assert.Equal(IpcCommand.Shutdown, reply.Command);
+                Assert.True(IpcManager.IsConnected);
+                Assert.True(await IpcManager.SendAsync(new IpcMessage { Command = IpcCommand.Shutdown }));
+                var reply = JsonSerializer.Deserialize<IpcMessage>(await PipeFrames.ReadFrameAsync(client))!;
+                Assert.Equal(IpcCommand.Shutdown, reply.Command);
+            }
+
+            // The next client reconnects as the engine does until the server waits again.
+            NamedPipeClientStream? next = null;
+            IpcMessage? taken = null;
+            for (var attempt = 0; attempt < 10 && taken is null; attempt++)
+            {
+                next?.Dispose();
+                next = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
+                try
+                {
+                    await next.ConnectAsync(5000);
+                    await PipeFrames.WriteFrameAsync(next, inventory);
+                }
+                catch (IOException)
+                {
+                }
+                received.TryTake(out taken, TimeSpan.FromSeconds(2));
+            }
+            using var connected = next!;
+            Assert.True(taken is not null, "the server did not take the next client");
+            Assert.True(await IpcManager.SendAsync(new IpcMessage { Command = IpcCommand.GetDatabaseInfo }));
+            Assert.Equal(IpcCommand.GetDatabaseInfo, JsonSerializer.Deserialize<IpcMessage>(await PipeFrames.ReadFrameAsync(next!))!.Command);
         }
         finally
         {

@@ -324,7 +324,7 @@ namespace BrateTia
                         sentAtUtc = DateTimeOffset.UtcNow
                     });
 
-                    if (!result.accepted && string.Equals(result.message, "Engine IPC is not connected.", StringComparison.OrdinalIgnoreCase))
+                    if (!result.accepted && string.Equals(result.message, "BrateTia is not connected right now.", StringComparison.OrdinalIgnoreCase))
                     {
                         await PublishBridgeStatusIfChangedAsync(force: true);
                     }
