@@ -608,6 +608,7 @@ internal sealed class EngineUiBridgeHost : IDisposable
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = exePath,
+                    Arguments = Program.SelfLaunchArguments(exePath, string.Empty),
                     UseShellExecute = false,
                     WorkingDirectory = Path.GetDirectoryName(exePath)!
                 });

@@ -577,7 +577,7 @@ public class Program
             var startInfo = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = processPath,
-                Arguments = UiBridgeArg,
+                Arguments = SelfLaunchArguments(processPath, UiBridgeArg),
                 UseShellExecute = false,
                 WorkingDirectory = Path.GetDirectoryName(processPath)
             };
@@ -589,6 +589,22 @@ public class Program
         {
             return "UI bridge launch failed: " + ex.Message;
         }
+    }
+
+    /// <summary>
+    /// Arguments that start this program from <paramref name="processPath"/>. Where the process is a runtime
+    /// (Mono) rather than the program's own executable, the runtime is given the program's path first.
+    /// </summary>
+    internal static string SelfLaunchArguments(string processPath, string arguments)
+    {
+        var programPath = System.Reflection.Assembly.GetEntryAssembly()?.Location;
+        if (string.IsNullOrWhiteSpace(programPath) ||
+            string.Equals(Path.GetFullPath(programPath), Path.GetFullPath(processPath), StringComparison.OrdinalIgnoreCase))
+        {
+            return arguments;
+        }
+
+        return $"\"{programPath}\" {arguments}".TrimEnd();
     }
 
     private static void LogSecondaryLaunchRedirect(string launchResult)

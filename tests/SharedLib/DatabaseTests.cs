@@ -46,6 +46,29 @@ public class DatabaseTests
         Assert.Equal(7L, read.ExecuteScalar());
     }
 
+    [Fact] // S5: a ScanTable from before the user scope is migrated at start and keeps its rows.
+    public void Initialize_MigratesAnOlderScanTableAndKeepsItsRows()
+    {
+        TestEnvironment.UseFreshDatabase();
+        using var connection = DatabaseFactory.CreateApplicationConnection();
+        using (var older = connection.CreateCommand())
+        {
+            older.CommandText = @"DROP TABLE ScanTable;
+                CREATE TABLE ScanTable (Id INTEGER PRIMARY KEY AUTOINCREMENT, AppName TEXT NOT NULL, AppVendor TEXT NOT NULL,
+                    AppVersion TEXT NOT NULL, FirstSeen TEXT NOT NULL, LastSeen TEXT NOT NULL, MatchType INTEGER NOT NULL,
+                    IsInstalled INTEGER DEFAULT 1, StateUpdatedOn TEXT, UNIQUE(AppName, AppVendor, AppVersion, StateUpdatedOn));
+                INSERT INTO ScanTable (AppName, AppVendor, AppVersion, FirstSeen, LastSeen, MatchType)
+                    VALUES ('Editor', 'Vendor', '1.0', 'then', 'then', 0), ('Viewer', 'Vendor', '2.0', 'then', 'then', 0);";
+            older.ExecuteNonQuery();
+        }
+
+        DatabaseFactory.InitializeApplication(TestEnvironment.Logger);
+
+        using var read = connection.CreateCommand();
+        read.CommandText = "SELECT group_concat(AppName || ':' || Scope, ',') FROM (SELECT * FROM ScanTable ORDER BY Id);";
+        Assert.Equal("Editor:m,Viewer:m", read.ExecuteScalar());
+    }
+
     [Fact] // S6
     public void MetaData_StoresValuesScanTimesAndProtectedValues()
     {
@@ -153,6 +176,16 @@ public class DatabaseTests
         InstrumentationData.MarkEntriesSynced(batch.IncludedIds, now);
         var next = InstrumentationData.BuildDailyBatchToUpload(now)!;
         Assert.Equal(40 - batch.IncludedRecords, next.TotalRecords);
+
+        // A finding that fills the batch to the edge: the batch as sent, with its skipped count, stays within the cap.
+        TestEnvironment.UseFreshDatabase();
+        InstrumentationData.AddFinding("edge", new { blob = "" });
+        var probe = InstrumentationData.BuildDailyBatchToUpload(now)!;
+        InstrumentationData.MarkEntriesSynced(probe.IncludedIds, now);
+        var room = 64 * 1024 - System.Text.Encoding.UTF8.GetByteCount(probe.PayloadJson);
+        InstrumentationData.AddFinding("edge", new { blob = new string('x', room + 6) });
+        InstrumentationData.AddFinding("edge", new { blob = "" });
+        Assert.True(System.Text.Encoding.UTF8.GetByteCount(InstrumentationData.BuildDailyBatchToUpload(now)!.PayloadJson) <= 64 * 1024);
     }
 
     [Fact] // S10

@@ -42,8 +42,13 @@ public static class XDiagDatabase
 
         // A server hosting this library is not the device, so it records no OS metadata.
         MetaData.InitAndLoadData(logger, connection, skipOSVersion: isServerMode);
+        // An older ScanTable gains its scope columns before CreateScanTable indexes them.
+        if (DatabaseMigration.TableExists(connection, "ScanTable"))
+        {
+            ScanData.MigrateScanTable(connection, logger);
+        }
+
         ScanData.CreateScanTable(connection, logger);
-        ScanData.MigrateScanTable(connection, logger);
         AvScanData.CreateAvScanTable(connection, logger);
         AvScanData.MigrateAvScanTables(connection, logger);
         InstrumentationData.CreateInstrumentationTable(connection, logger);

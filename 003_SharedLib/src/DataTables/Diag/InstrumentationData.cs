@@ -113,6 +113,7 @@ public static class InstrumentationData
                     dayKey,
                     generatedAt = DateTimeText.FormatUtc(utcNow),
                     count = includedItems.Count,
+                    skipped = Math.Max(0, rows.Count - includedItems.Count),
                     entries = includedItems
                 };
 
