@@ -59,8 +59,8 @@ public class ComplianceTests
         Assert.Equal(3, config.GetAll().Count);
         Assert.Equal(2, config.GetClientControls().Count);
         Assert.Equal(new[] { "DOC-001" }, config.GetNonClientControls().Select(c => c.ControlId));
-        // Non-client controls and controls without platforms apply everywhere.
-        Assert.Equal(new[] { "NET-001-RDP", "DOC-001" }, config.GetClientControls("linux").Select(c => c.ControlId));
+        // Client controls without platforms apply everywhere; non-client controls are never the client's.
+        Assert.Equal(new[] { "NET-001-RDP" }, config.GetClientControls("linux").Select(c => c.ControlId));
         Assert.Equal("AV-001-RTP", config.GetByStandard("cis").Single().ControlId);
         Assert.Equal("RDP", config.GetByControlId("net-001-rdp")!.Name);
         Assert.Null(config.GetByControlId("nope"));

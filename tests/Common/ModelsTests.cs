@@ -50,8 +50,8 @@ public class ModelsTests
         var map = AppStatusCalculator.BuildActiveAppsMap(
             new Dictionary<string, HashSet<string>>
             {
-                ["old"] = new() { "Editor|1.0", "Viewer" },
-                ["new"] = new() { "editor|2.0" },
+                ["old"] = new() { "Editor|Acme|1.0", "Viewer|Acme" },
+                ["new"] = new() { "editor|Acme|2.0" },
             },
             new Dictionary<string, DateTimeOffset> { ["old"] = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero), ["new"] = new DateTimeOffset(2026, 1, 2, 0, 0, 0, TimeSpan.Zero) });
 

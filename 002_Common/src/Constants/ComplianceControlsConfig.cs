@@ -79,9 +79,9 @@ public sealed class ComplianceControlsConfig
     public IReadOnlyCollection<ControlSpec> GetClientControls() =>
         _byId.Values.Where(c => c.ClientCheckable).ToList();
 
-    /// <summary>Returns the controls that apply to a given platform.</summary>
+    /// <summary>Returns the client-checkable controls that apply to a given platform.</summary>
     public IReadOnlyCollection<ControlSpec> GetClientControls(string platform) =>
-        _byId.Values.Where(c => c.AppliesToPlatform(platform)).ToList();
+        _byId.Values.Where(c => c.ClientCheckable && c.AppliesToPlatform(platform)).ToList();
 
     /// <summary>Returns controls that are not checked on the client machine.</summary>
     public IReadOnlyCollection<ControlSpec> GetNonClientControls() =>

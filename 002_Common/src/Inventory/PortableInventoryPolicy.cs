@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Common.Inventory;
 
 /// <summary>
@@ -39,6 +41,6 @@ public static class PortableInventoryPolicy
 
     public static string ToUtcDayBucket(DateTime lastSeenUtc)
     {
-        return lastSeenUtc.ToUniversalTime().ToString("yyyyMMdd");
+        return lastSeenUtc.ToUniversalTime().ToString("yyyyMMdd", CultureInfo.InvariantCulture);
     }
 }

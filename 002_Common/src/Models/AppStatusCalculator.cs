@@ -41,7 +41,7 @@ public static class AppStatusCalculator
     /// Builds a map of appName -> (latestVersion, lastSeenTimestamp) from device inventory.
     /// Used for batch status computation when processing multiple apps.
     /// </summary>
-    /// <param name="appsByDevice">Device -> SET of apps on that device</param>
+    /// <param name="appsByDevice">Device -> SET of apps on that device, each keyed name|vendor, or name|vendor|version when the version is known</param>
     /// <param name="lastSeenByDevice">Device -> last_seen timestamp</param>
     /// <returns>Map for use with ComputeAppStatus</returns>
     public static Dictionary<string, (string? LatestVersion, DateTimeOffset LastSeenAt)> BuildActiveAppsMap(
@@ -60,14 +60,15 @@ public static class AppStatusCalculator
 
             foreach (var appKey in appSet)
             {
-                var parts = appKey.Split('|', 2);
+                var parts = appKey.Split('|', 3);
                 var appName = parts[0];
                 var appVendor = parts.Length > 1 ? parts[1] : string.Empty;
+                var appVersion = parts.Length > 2 ? parts[2] : null;
 
                 if (!map.TryGetValue(appName, out var existing) ||
                     deviceLastSeen > existing.LastSeenAt)
                 {
-                    map[appName] = (appVendor, deviceLastSeen);
+                    map[appName] = (appVersion, deviceLastSeen);
                 }
             }
         }

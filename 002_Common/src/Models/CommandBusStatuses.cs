@@ -52,7 +52,7 @@ public static class CommandExecutionResultCode
 {
     public const string Ok = "OK";
     public const string UnsupportedCommand = "UNSUPPORTED_COMMAND";
-    public const string InvalidPayload = "UNSUPPORTED_COMMAND";
+    public const string InvalidPayload = "INVALID_PAYLOAD";
     public const string RequiresAdminRights = "REQUIRES_ADMIN_RIGHTS";
     public const string ExecutionFailed = "EXECUTION_FAILED";
     public const string Cancelled = "CANCELLED";
