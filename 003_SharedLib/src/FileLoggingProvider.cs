@@ -25,6 +25,7 @@ public class FileLoggerProvider : ILoggerProvider
         lock (_lock)
         {
             _writer?.Dispose();
+            _writer = null;
         }
     }
 
@@ -55,7 +56,7 @@ public class FileLoggerProvider : ILoggerProvider
 
         // Set initial log file as current
         _currentLogFile = Path.Combine(_logDirectory, $"{_logFilePrefix}.log");
-        _writer = new StreamWriter(new FileStream(_currentLogFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+        _writer = new StreamWriter(new FileStream(_currentLogFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
         {
             AutoFlush = true
         };
@@ -86,7 +87,7 @@ public class FileLoggerProvider : ILoggerProvider
                 CleanupOldLogs();
 
                 // Create new current file
-                _writer = new StreamWriter(new FileStream(_currentLogFile!, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+                _writer = new StreamWriter(new FileStream(_currentLogFile!, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
                 {
                     AutoFlush = true
                 };
@@ -95,7 +96,7 @@ public class FileLoggerProvider : ILoggerProvider
             {
                 Console.WriteLine($"[WARN] Log rotation failed: {ex.Message}");
                 // Continue with current file if rotation fails for any reason
-                _writer ??= new StreamWriter(new FileStream(_currentLogFile!, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                _writer ??= new StreamWriter(new FileStream(_currentLogFile!, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
                 {
                     AutoFlush = true
                 };

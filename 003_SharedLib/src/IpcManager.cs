@@ -20,6 +20,7 @@ namespace SharedLib
 
         private static readonly ConcurrentQueue<string> _sendQueue = new(); // Queue for outbound messages
         private static readonly SemaphoreSlim _sendSignal = new(0);         // Signal for sending thread
+        private static readonly SemaphoreSlim _writeLock = new(1, 1);       // One frame on the pipe at a time
         public static bool IsConnected => _isConnected;
 
         // Track background tasks for proper shutdown
@@ -126,6 +127,7 @@ namespace SharedLib
             {
                 _server = null;
                 _client = null;
+                _cts?.Dispose();
                 _cts = null;
             }
         }
@@ -153,9 +155,17 @@ namespace SharedLib
                     System.Net.IPAddress.HostToNetworkOrder(dataBytes.Length));
 
                 // Write synchronously — we are about to exit anyway
-                stream.Write(lengthBytes, 0, 4);
-                stream.Write(dataBytes, 0, dataBytes.Length);
-                stream.Flush();
+                _writeLock.Wait();
+                try
+                {
+                    stream.Write(lengthBytes, 0, 4);
+                    stream.Write(dataBytes, 0, dataBytes.Length);
+                    stream.Flush();
+                }
+                finally
+                {
+                    _writeLock.Release();
+                }
 
                 _logger?.LogInformation(
                     "Sent IPC Shutdown notice to connected peer on pipe {PipeName}.", _pipeName);
@@ -216,7 +226,14 @@ namespace SharedLib
                 {
                     _isConnected = false;
                     _logger?.LogError(ex, "IPC connection error, retrying in 1s...");
-                    await Task.Delay(1000, token);
+                    try
+                    {
+                        await Task.Delay(1000, token);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
                 }
             }
         }
@@ -355,6 +372,7 @@ namespace SharedLib
             // Wait for either task to finish (error or cancel) - then clean up and reconnect
             await Task.WhenAny(receiveTask, sendTask);
             connection.Cancel();
+            await sendTask; // no send loop of this connection is left to take the next one's messages
 
             _isConnected = false;
             _logger?.LogDebug("Connection loop ended, connection state cleared");
@@ -366,9 +384,17 @@ namespace SharedLib
             var messageBytes = Encoding.UTF8.GetBytes(message);
             var lengthBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(messageBytes.Length));
 
-            await pipe.WriteAsync(lengthBytes, 0, 4, token);
-            await pipe.WriteAsync(messageBytes, 0, messageBytes.Length, token);
-            await pipe.FlushAsync(token);
+            await _writeLock.WaitAsync(token);
+            try
+            {
+                await pipe.WriteAsync(lengthBytes, 0, 4, token);
+                await pipe.WriteAsync(messageBytes, 0, messageBytes.Length, token);
+                await pipe.FlushAsync(token);
+            }
+            finally
+            {
+                _writeLock.Release();
+            }
         }
 
         private static async Task<string?> ReadMessageAsync(PipeStream pipe, CancellationToken token)

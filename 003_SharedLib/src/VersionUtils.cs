@@ -13,7 +13,7 @@ public static class VersionUtils
         if (parts.Length >= 2 && Version.TryParse($"{parts[0].Trim()}.{parts[1].Trim()}", out parsed))
             return parsed;
 
-        if (parts.Length >= 1 && Version.TryParse(parts[0].Trim(), out parsed))
+        if (parts.Length >= 1 && Version.TryParse($"{parts[0].Trim()}.0", out parsed))
             return parsed;
 
         return null;

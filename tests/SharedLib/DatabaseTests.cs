@@ -147,6 +147,18 @@ public class DatabaseTests
         Assert.Equal(start, saved.StartTimestamp.ToUniversalTime());
         Assert.Equal(start.AddMinutes(3), saved.EndTimestamp!.Value.ToUniversalTime());
 
+        // Two quick scans at once: the older one finishes first, each result lands on its own row.
+        var older = start.AddHours(1);
+        var newer = older.AddMinutes(1);
+        AvScanData.SaveScanResult(new AvScanResult { Type = "Quick", Status = "Started", StartTimestamp = older });
+        AvScanData.SaveScanResult(new AvScanResult { Type = "Quick", Status = "Started", StartTimestamp = newer });
+        AvScanData.SaveScanResult(new AvScanResult { Type = "Quick", Status = "Completed", StartTimestamp = older, EndTimestamp = newer, Result = "Older" });
+        Assert.Equal(("Completed", "Older"), AvScanData.GetScanHistory().Where(r => r.StartTimestamp.ToUniversalTime() == older).Select(r => (r.Status, r.Result)).Single());
+        Assert.Equal("Started", AvScanData.GetScanHistory().Single(r => r.StartTimestamp.ToUniversalTime() == newer).Status);
+        AvScanData.SaveScanResult(new AvScanResult { Type = "Quick", Status = "Completed", StartTimestamp = newer, EndTimestamp = newer.AddMinutes(2), Result = "Newer" });
+        Assert.Equal(3, AvScanData.GetScanHistory().Count);
+        Assert.Equal("Newer", AvScanData.GetScanHistory().Single(r => r.StartTimestamp.ToUniversalTime() == newer).Result);
+
         var scan = new ScheduledAvScan { Type = "Full", Frequency = "Weekly", TimeOfDay = TimeSpan.FromHours(2), Enabled = true };
         AvScanData.SaveScheduledScan(scan);
         scan.Enabled = false;

@@ -51,6 +51,14 @@ public class IpcTests
         server.Start(default);
         var client = new ServiceIpcClient(TestEnvironment.Logger, pipe);
 
+        using (var raw = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous))
+        {
+            await raw.ConnectAsync(5000);
+            await raw.WriteAsync(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(int.MaxValue)), 0, 4);
+            // A length past the server's limit closes the connection without waiting for the body.
+            Assert.Equal(0, await raw.ReadAsync(new byte[1], 0, 1).WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+
         var denied = await client.SendAsync(new IpcMessage { Command = IpcCommand.AssertLicense }, TimeSpan.FromSeconds(10), default);
         var isRoot = Environment.UserName == "root";
         Assert.Equal(isRoot, denied.Success); // an administrator may always write the licence

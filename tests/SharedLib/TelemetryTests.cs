@@ -57,6 +57,28 @@ public class TelemetryTests
         Assert.Null(JsonSerializer.Deserialize<HeartbeatRequest>(api.Requests.Last().Body)!.CommandExecutionResults);
     }
 
+    [Fact] // S11: commands without a Configuration command, and a failure persisted by an earlier run.
+    public async Task Heartbeat_ConfiglessCommandsAreKeptAndAnEarlierFailureIsCleared()
+    {
+        var reply = JsonSerializer.Serialize(new { success = true, data = new { deviceId = "dev-1", deviceState = "ACTIVE",
+            commands = new[] { new { commandId = "scan-1", commandType = "Scan", requiresAck = true, payload = new { scanType = "Quick" } } } } });
+        using var api = new LocalHttpServer(_ => new LocalHttpServer.Reply(200, reply));
+        TestEnvironment.UseFreshDatabase(("ApiBase", api.BaseUrl));
+        SecureMetadata.UpdateValueSecure("Device_AuthToken", null, "token-1");
+        MetaData.UpdateValue("Heartbeat_Status", textValue: "Failed");
+        MetaData.UpdateValue("Heartbeat_FailureCount", intValue: 2);
+        var tracked = new List<string>();
+        var client = NewClient();
+        client.SetTrackCommandCallback((id, type, payload) => tracked.Add($"{id} {type} {payload}"));
+
+        Assert.True(await client.RefreshAsync("org", "dev-1", "1.0", default));
+
+        Assert.Equal("scan-1", Assert.Single(client.ConsumeCommands()).CommandId);
+        Assert.Equal("scan-1 Scan {\"scanType\":\"Quick\"}", Assert.Single(tracked));
+        Assert.Equal("OK", MetaData.GetValue("Heartbeat_Status").TextValue);
+        Assert.Equal(0, MetaData.GetValue("Heartbeat_FailureCount").IntValue);
+    }
+
     [Fact]
     public async Task Heartbeat_StatesAndMissingTokenClearCredentials()
     {

@@ -87,14 +87,16 @@ public class UtilityTests
         AppDataUtils.SetRole(ProcessRole.Agent);
         try
         {
+            Microsoft.Extensions.Logging.ILogger logger;
             using (var provider = new FileLoggerProvider(maxFiles: 2, maxFileSize: 200))
             {
-                var logger = provider.CreateLogger("Test");
+                logger = provider.CreateLogger("Test");
                 for (var i = 0; i < 20; i++)
                 {
                     Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(logger, "line {Index} with some padding text", i);
                 }
             }
+            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(logger, "after the host disposed the provider");
 
             var files = Directory.GetFiles(AppDataUtils.GetLogDirectory(), "*.log");
             Assert.EndsWith(Path.Combine("Logs", "Agent"), AppDataUtils.GetLogDirectory());

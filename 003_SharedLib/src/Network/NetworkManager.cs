@@ -96,6 +96,7 @@ namespace SharedLib.Network
             }
 
             var current = request;
+            bool canRetry = request.Content is null || bodyBytes is not null;
 
             while (attempt <= _maxRetries)
             {
@@ -153,7 +154,7 @@ namespace SharedLib.Network
                     //   410, 413, 415, 422 — request shape problems
                     // Retry: 408/425/429/502/503/504 — those have a realistic chance of recovery.
                     bool isTransient = statusCode is 408 or 425 or 429 or 502 or 503 or 504;
-                    if (isTransient && attempt <= _maxRetries)
+                    if (isTransient && attempt <= _maxRetries && canRetry)
                     {
                         var delay = ComputeRetryDelay(attempt, response, statusCode);
 
@@ -194,7 +195,7 @@ namespace SharedLib.Network
                     lastEx = ex;
                     _logger?.LogError(ex, "NetworkManager: Exception on request to {Url}, attempt {Attempt}", current.RequestUri, attempt);
                     Interlocked.Increment(ref _totalFailures);
-                    if (attempt > _maxRetries)
+                    if (attempt > _maxRetries || !canRetry)
                     {
                         return new NetworkResult
                         {

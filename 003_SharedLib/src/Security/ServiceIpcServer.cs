@@ -29,6 +29,9 @@ public sealed class ServiceIpcServer : IAsyncDisposable
     // received rather than the length the peer announces.
     private const int ReadChunkSize = 64 * 1024;
 
+    // Longest message either side takes; a longer announced length ends the connection unread.
+    private const int MaxMessageSize = 1024 * 1024;
+
     private readonly string _pipeName;
     private readonly Func<IpcMessage, (IpcCommandCategory Category, string ScopeId)> _classify;
     private readonly Func<IpcMessage, IpcCallerIdentity, CancellationToken, Task<IpcResponse>> _handler;
@@ -311,7 +314,7 @@ public sealed class ServiceIpcServer : IAsyncDisposable
         }
 
         int messageLength = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(lengthBytes, 0));
-        if (messageLength <= 0)
+        if (messageLength <= 0 || messageLength > MaxMessageSize)
         {
             return null;
         }

@@ -137,6 +137,9 @@ public sealed class HeartbeatClient
                 _lastAppliedConfigSignature = cachedSignature;
             }
 
+            // Restore the persisted failure count so the next successful heartbeat resets a stored Failed status.
+            _consecutiveFailures = (int)(MetaData.GetValue("Heartbeat_FailureCount", conn).IntValue ?? 0);
+
             // Restore last known heartbeat interval from metadata before the first live heartbeat response arrives.
             var (_, cachedInterval) = MetaData.GetValue("Device_HeartbeatInterval", conn);
             if (!string.IsNullOrWhiteSpace(cachedInterval)
@@ -800,7 +803,7 @@ public sealed class HeartbeatClient
                 {
                     if (command.RequiresAck)
                     {
-                        _trackCommandCallback(command.CommandId, command.CommandType.ToString(), command.Payload?.ToString() ?? "");
+                        _trackCommandCallback(command.CommandId, command.CommandType.ToString(), command.Payload is null ? "" : JsonSerializer.Serialize(command.Payload));
                     }
                 }
             }
@@ -854,6 +857,13 @@ public sealed class HeartbeatClient
         {
             _logger.LogWarning("[HeartbeatClient] Device state REMOVED in config-less heartbeat response");
             return false;
+        }
+
+        // Commands other than Configuration still go to the orchestrator, and those that need it are tracked for their ACK.
+        _lastCommands = data.Commands?.ToList() ?? new List<Common.Models.DeviceCommand>();
+        foreach (var command in _lastCommands.Where(c => c.RequiresAck))
+        {
+            _trackCommandCallback?.Invoke(command.CommandId, command.CommandType, command.Payload is null ? "" : JsonSerializer.Serialize(command.Payload));
         }
 
         ResetHeartbeatFailure();

@@ -91,6 +91,7 @@ public class ProcessSampler : IDisposable
         while (!ct.IsCancellationRequested)
         {
        var now = DateTime.UtcNow;
+        _proc.Refresh();
         
       // Get current CPU time
        var currentCpuTime = _proc.TotalProcessorTime;

@@ -92,17 +92,18 @@ namespace SharedLib.DataTables.Diag
                 }
                 else
                 {
-                    // Only stale-mark Started/Running rows that are NOT the newest
-                    // (i.e. abandoned rows from a previous run); the newest stays
-                    // open so this terminal write can land on it.
+                    // Only stale-mark Started/Running rows that are neither the newest
+                    // nor this scan's own row (i.e. abandoned rows from a previous run);
+                    // this terminal write lands on its own row, else on the newest.
                     command.CommandText =
-                        "\n                        UPDATE AvScanResults SET\n                            Status = 'Stale',\n                            EndTimestamp = $now,\n                            Result = 'Marked as stale: newer scan completed/failed/cancelled.'\n                        WHERE Type = $type AND (Status = 'Started' OR Status = 'Running') AND EndTimestamp IS NULL\n                            AND Id NOT IN (\n                                SELECT Id FROM AvScanResults\n                                WHERE Type = $type AND (Status = 'Started' OR Status = 'Running') AND EndTimestamp IS NULL\n                                ORDER BY StartTimestamp DESC LIMIT 1\n                            );";
+                        "\n                        UPDATE AvScanResults SET\n                            Status = 'Stale',\n                            EndTimestamp = $now,\n                            Result = 'Marked as stale: newer scan completed/failed/cancelled.'\n                        WHERE Type = $type AND (Status = 'Started' OR Status = 'Running') AND EndTimestamp IS NULL AND StartTimestamp <> $start\n                            AND Id NOT IN (\n                                SELECT Id FROM AvScanResults\n                                WHERE Type = $type AND (Status = 'Started' OR Status = 'Running') AND EndTimestamp IS NULL\n                                ORDER BY StartTimestamp DESC LIMIT 1\n                            );";
                     command.Parameters.AddWithValue("$now", DateTimeText.FormatUtc(DateTime.UtcNow));
                     command.Parameters.AddWithValue("$type", result.Type);
+                    command.Parameters.AddWithValue("$start", DateTimeText.FormatUtc(result.StartTimestamp));
                     command.ExecuteNonQuery();
 
                     command.CommandText =
-                        "\n                        UPDATE AvScanResults SET\n                            Status = $status,\n                            EndTimestamp = $end,\n                            Output = $output,\n                            Result = $result\n                        WHERE Id = (\n                            SELECT Id FROM AvScanResults\n                            WHERE Type = $type AND (Status = 'Started' OR Status = 'Running') AND EndTimestamp IS NULL\n                            ORDER BY StartTimestamp DESC LIMIT 1\n                        );";
+                        "\n                        UPDATE AvScanResults SET\n                            Status = $status,\n                            EndTimestamp = $end,\n                            Output = $output,\n                            Result = $result\n                        WHERE Id = (\n                            SELECT Id FROM AvScanResults\n                            WHERE Type = $type AND (Status = 'Started' OR Status = 'Running') AND EndTimestamp IS NULL\n                            ORDER BY StartTimestamp = $start DESC, StartTimestamp DESC LIMIT 1\n                        );";
                     command.Parameters.AddWithValue("$status", result.Status);
                     command.Parameters.AddWithValue("$end", result.EndTimestamp.HasValue ? DateTimeText.FormatUtc(result.EndTimestamp.Value) : "");
                     command.Parameters.AddWithValue("$output", result.Output);

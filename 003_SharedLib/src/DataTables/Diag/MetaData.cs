@@ -281,6 +281,7 @@ public static class MetaData
         catch (SqliteException ex)
         {
             _logger?.LogError(ex, "Error during table creation: {Message}", ex.Message);
+            throw;
         }
     }
 
