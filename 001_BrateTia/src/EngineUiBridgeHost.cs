@@ -41,6 +41,7 @@ internal sealed class EngineUiBridgeHost : IDisposable
     private readonly ILogger _logger;
     private readonly int[] _candidatePorts;
     private readonly ConcurrentDictionary<Guid, WebSocket> _clients = new();
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<WebSocket, SemaphoreSlim> SendLocks = new();
     private readonly System.Threading.Timer _statusTimer;
     private HttpListener? _listener;
     private long _lastActivityUtcTicks;
@@ -242,8 +243,15 @@ internal sealed class EngineUiBridgeHost : IDisposable
                 context.Response.StatusCode = 200;
                 context.Response.ContentType = "application/json";
                 var body = Encoding.UTF8.GetBytes("{\"success\":true,\"service\":\"bratetia-device-hub\"}");
-                await context.Response.OutputStream.WriteAsync(body, 0, body.Length, token);
-                context.Response.Close();
+                try
+                {
+                    await context.Response.OutputStream.WriteAsync(body, 0, body.Length, token);
+                    context.Response.Close();
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    _logger.LogDebug(ex, "[EngineUiBridge] HTTP client left before its status was written");
+                }
             }
         }
     }
@@ -523,11 +531,21 @@ internal sealed class EngineUiBridgeHost : IDisposable
         return Encoding.UTF8.GetString(ms.ToArray());
     }
 
-    private static Task SendJsonAsync(WebSocket socket, object payload, CancellationToken token)
+    private static async Task SendJsonAsync(WebSocket socket, object payload, CancellationToken token)
     {
         var json = JsonSerializer.Serialize(payload);
         var bytes = Encoding.UTF8.GetBytes(json);
-        return socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, token);
+        // A WebSocket takes one send at a time; acks, broadcasts and notifications share the socket.
+        var sendLock = SendLocks.GetValue(socket, _ => new SemaphoreSlim(1, 1));
+        await sendLock.WaitAsync(token);
+        try
+        {
+            await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, token);
+        }
+        finally
+        {
+            sendLock.Release();
+        }
     }
 
     private string BuildClientDeviceUrl()
@@ -611,7 +629,7 @@ internal sealed class EngineUiBridgeHost : IDisposable
                     Arguments = Program.SelfLaunchArguments(exePath, string.Empty),
                     UseShellExecute = false,
                     WorkingDirectory = Path.GetDirectoryName(exePath)!
-                });
+                })?.Dispose();
                 _logger.LogInformation("[EngineUiBridge] Start engine attempt {Attempt}/{MaxAttempts}", attempt, maxRetries);
             }
             catch (Exception ex)

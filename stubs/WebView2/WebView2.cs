@@ -19,6 +19,12 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
+            // As the control does, once initialised it takes no other environment.
+            if (CoreWebView2 is not null && environment is not null && environment != CoreWebView2.Environment)
+            {
+                throw new ArgumentException("WebView2 was already initialized with a different CoreWebView2Environment.", nameof(environment));
+            }
+
             CoreWebView2 ??= new CoreWebView2(environment);
             return Task.CompletedTask;
         }

@@ -42,6 +42,13 @@ public class DeviceHubTests
         Assert.Contains("bratetia-device-hub", await http.GetStringAsync($"http://127.0.0.1:{port}/bridge/"));
         var options = await http.SendAsync(new HttpRequestMessage(new HttpMethod("OPTIONS"), $"http://127.0.0.1:{port}/bridge/"));
         Assert.Equal(HttpStatusCode.NoContent, options.StatusCode);
+        for (var i = 0; i < 20; i++) // clients that leave before their answer is written
+        {
+            using var gone = new System.Net.Sockets.TcpClient("127.0.0.1", port) { LingerState = new System.Net.Sockets.LingerOption(true, 0) };
+            var request = Encoding.ASCII.GetBytes("GET /bridge/ HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+            gone.GetStream().Write(request, 0, request.Length);
+        }
+        Assert.Contains("bratetia-device-hub", await http.GetStringAsync($"http://127.0.0.1:{port}/bridge/").WaitAsync(TimeSpan.FromSeconds(10)));
 
         using var enginePipe = new NamedPipeClientStream(".", BridgePipe, PipeDirection.InOut, PipeOptions.Asynchronous);
         await enginePipe.ConnectAsync(10000);
@@ -144,7 +151,8 @@ public class DeviceHubTests
         }
 
         TestEnvironment.UseFreshDatabase();
-        using var page = new LocalHttpServer(_ => new LocalHttpServer.Reply(200, "<html>Device Hub</html>"));
+        var pageUp = false;
+        using var page = new LocalHttpServer(_ => new LocalHttpServer.Reply(pageUp ? 200 : 503, "<html>Device Hub</html>"));
         var pageUrl = page.BaseUrl + "/device";
         var forwarded = new List<string>();
         using var form = new ClientDeviceHostForm(pageUrl, (true, "ORG-6", "dev-6", "jwt"),
@@ -153,7 +161,14 @@ public class DeviceHubTests
             () => Task.FromResult((true, 0, "ready")), () => true);
         form.Show();
         var web = form.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().Single();
-        Pump(() => web.CoreWebView2 is not null && page.Requests.Count > 0);
+        // The first load fails; Retry asks for the page again on the same control.
+        static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control parent) =>
+            parent.Controls.Cast<System.Windows.Forms.Control>().SelectMany(c => All(c).Prepend(c));
+        var retry = All(form).OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Retry");
+        Pump(() => retry.Visible);
+        pageUp = true;
+        retry.PerformClick();
+        Pump(() => page.Requests.Count == 2 && !retry.Visible);
         var posted = web.CoreWebView2!.PostedMessages;
 
         web.CoreWebView2.RaiseWebMessage(pageUrl, """{ "type": "msec-client-ready" }""");

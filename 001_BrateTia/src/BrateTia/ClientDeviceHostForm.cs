@@ -195,6 +195,14 @@ namespace BrateTia
                 showOpenBrowser: false);
             try
             {
+                if (_webView.CoreWebView2 is not null)
+                {
+                    // Retry: the control keeps its environment and handlers, so only the page is asked for again.
+                    _webView.CoreWebView2.NavigateWithWebResourceRequest(_webView.CoreWebView2.Environment.CreateWebResourceRequest(
+                        _targetUrl, "GET", Stream.Null, BuildNavigationHeaders()));
+                    return;
+                }
+
                 var userDataFolder = Path.Combine(SharedLib.Helpers.AppDataUtils.GetUserDataDirectory(), "WebView2");
                 Directory.CreateDirectory(userDataFolder);
                 _log?.Invoke("WebView user data folder: " + userDataFolder);
