@@ -57,7 +57,7 @@ public static class CostAnalysis
     /// <param name="deviceCount">Total number of devices</param>
     /// <param name="baseCostPerDevice">Base cost per device per month</param>
     /// <returns>Recommended cost per device based on scale</returns>
-    public static decimal GetVariableCostPerDevice(int deviceCount, decimal baseCostPerDevice = 0.018M)
+    public static decimal GetVariableCostPerDevice(int deviceCount, decimal baseCostPerDevice = ESTIMATED_COST_PER_DEVICE_MONTH)
     {
         // At scale, costs should decrease due to reserved capacity and efficiency
         if (deviceCount >= 100000)
@@ -81,7 +81,7 @@ public static class CostAnalysis
     /// <param name="fixedMonthlyCosts">Fixed monthly costs (management, ops, etc.)</param>
     /// <param name="variableCostPerDevice">Variable cost per device</param>
     /// <returns>Break-even device count</returns>
-    public static decimal GetBreakEvenDeviceCount(decimal monthlyRevenuePerDevice, decimal fixedMonthlyCosts, decimal variableCostPerDevice = 0.018M)
+    public static decimal GetBreakEvenDeviceCount(decimal monthlyRevenuePerDevice, decimal fixedMonthlyCosts, decimal variableCostPerDevice = ESTIMATED_COST_PER_DEVICE_MONTH)
     {
         if (monthlyRevenuePerDevice <= variableCostPerDevice)
             return decimal.MaxValue; // Never profitable

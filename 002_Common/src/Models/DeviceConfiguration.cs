@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Common.Constants;
 
 namespace Common.Models;
 
@@ -58,7 +59,7 @@ public class DeviceConfiguration
     public string Message { get; set; }
 
     [JsonPropertyName("heartbeat_interval_minutes")]
-    public int HeartbeatIntervalMinutes { get; set; } = 5;
+    public int HeartbeatIntervalMinutes { get; set; } = SystemConfiguration.HEARTBEAT_INTERVAL_MINUTES;
 
     [JsonPropertyName("telemetry_enabled")]
     public bool TelemetryEnabled { get; set; } = true;
@@ -70,7 +71,7 @@ public class DeviceConfiguration
     public SasUrls? SasUrls { get; set; }
 
     [JsonPropertyName("sas_expiry_hours")]
-    public double SasExpiryHours { get; set; } = 1.0;
+    public double SasExpiryHours { get; set; } = SystemConfiguration.SAS_TOKEN_DEFAULT_LIFETIME_HOURS;
 
     [JsonPropertyName("effective_config")]
     public Dictionary<string, object>? EffectiveConfig { get; set; }
