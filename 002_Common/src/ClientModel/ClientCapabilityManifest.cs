@@ -9,7 +9,7 @@ namespace Common.ClientModel
     /// resulting effective status through <c>UnifiedCapabilityPolicy</c>. Today
     /// the legacy user-level model (<c>OrgRole</c>) still drives VISIBILITY;
     /// the server status drives EXECUTION READINESS (see
-    /// CLIENT_CAPABILITY_UI_POLICY_IMPLEMENTATION.md, task 02).
+    /// CLIENT_CAPABILITY_UI_POLICY_IMPLEMENTATION.md).
     /// </summary>
     public sealed record ClientCapabilityManifest(
         int SchemaVersion,

@@ -51,8 +51,7 @@ public static class SignalTypes
     public const string ComplianceBitLocker = "compliance.bitlocker";
     public const string ComplianceAutoUpdate = "compliance.autoupdate";
 
-    // Client Compliance Expansion Plan (docs/BrateTia-Client-Compliance-
-    // Expansion-Plan.md §6.3). Point-in-time observation signals.
+    // Point-in-time observation signals.
     public const string MachineNetwork = "machine.network";
     public const string MachinePatches = "machine.patches";
     public const string MachineCerts = "machine.certs";
@@ -61,12 +60,11 @@ public static class SignalTypes
     public const string ComplianceUnstable = "compliance.unstable";
     public const string InstrumentationDaily = "instrumentation.daily";
     public const string TelemetryBufferOverflow = "telemetry.buffer_overflow";
-    // Surface for the ee-24 durability "hot set spilled to cold
+    // Surface for the durability "hot set spilled to cold
     // storage; Explore holds bounded retention" state.
     public const string TelemetryDegraded = "telemetry.degraded";
 
-    // BrateTia-machine-truth-gap-05 (Workstream A4): tier-drift/offline-risk +
-    // inventory hard-ceiling.
+    // Tier-drift/offline-risk + inventory hard-ceiling.
     public const string MachineDrift = "compliance.machine_drift";
     public const string InventorySizeWarning = "inventory.size_warning";
 

@@ -21,7 +21,7 @@ public static class SystemConstants
     public const string BUSINESS_LICENSE_TYPE = "BUSINESS";
 
 
-    /// <summary>Public support inbox for device admin messaging (auth-001 §10.6).</summary>
+    /// <summary>Public support inbox for device admin messaging.</summary>
     public const string SERVICE_ADMIN_EMAIL = "support@portal.example";
     #endregion
 

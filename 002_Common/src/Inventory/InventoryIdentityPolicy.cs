@@ -7,11 +7,11 @@ namespace Common.Inventory;
 /// <summary>
 /// Canonical inventory identities.
 ///
-/// Inv rows live under {@code inv|{scope}|{kind}|{identityHash}|{version}|{installOn}} so a
+/// Inv rows live under <c>inv|{scope}|{kind}|{identityHash}|{version}|{installOn}</c> so a
 /// tenant+device address always names one user/machine/kind identity with its full
 /// version/time history, and overlapping reads can dedupe by identity without losing history.
-/// CHG rows keep the stable {@code chg|{utc}|{scope}|...|{install}} contract.
-/// Observation rows use {@code obs|{kind}|{identityHash}}.
+/// CHG rows keep the stable <c>chg|{utc}|{scope}|...|{install}</c> contract.
+/// Observation rows use <c>obs|{kind}|{identityHash}</c>.
 /// </summary>
 public static class InventoryIdentityPolicy
 {
@@ -53,7 +53,7 @@ public static class InventoryIdentityPolicy
     /// <summary>
     /// Builds a fingerprint inventory RowKey from the identity and the (appVersion, installOn)
     /// pair. A blank version becomes the segment <c>unknown</c>. <paramref name="scope"/>
-    /// defaults to '{@link InventoryScope.MachineScope}'.
+    /// defaults to <see cref="InventoryScope.MachineScope"/>.
     /// </summary>
     public static string BuildInventoryRowKey(
         string appName,
@@ -219,7 +219,7 @@ public static class InventoryIdentityPolicy
 
     /// <summary>
     /// Composite projection PartitionKey: one physical scope per device
-    /// ({@code InventoryActive|{deviceId}}).
+    /// (<c>InventoryActive|{deviceId}</c>).
     /// </summary>
     public static string BuildActiveProjectionPartitionKey(string deviceId)
     {

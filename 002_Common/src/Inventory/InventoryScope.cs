@@ -45,7 +45,7 @@ public static class InventoryScope
         return string.IsNullOrWhiteSpace(scope) ? MachineScope : scope.Trim();
     }
 
-    /// <summary>Scope segment from an inventory RowKey ({@code inv|{scope}|...}); machine if unparseable.</summary>
+    /// <summary>Scope segment from an inventory RowKey (<c>inv|{scope}|...</c>); machine if unparseable.</summary>
     public static string ScopeFromRowKey(string? inventoryRowKey)
     {
         if (string.IsNullOrWhiteSpace(inventoryRowKey))

@@ -4,7 +4,7 @@ namespace Common.Models;
 /// Stable machine-readable error codes used in <c>ApiResponse.Error</c>.
 ///
 /// <para>
-/// Pinned by 01-envelope &amp; error model §2 catalog. The constant set is
+/// Pinned by the error-code catalog. The constant set is
 /// COMMITTED until v2 cutover — desktop/mobile client retry logic depends on
 /// the exact string values being stable across deploys.
 /// </para>
@@ -59,7 +59,7 @@ public static class ApiErrorCodes
     // ----- Deprecated path -----
     public const string Deprecated = "DEPRECATED";
 
-    // ----- Point-in-time snapshot freshness (compliance-expansion §6.9) -----
+    // ----- Point-in-time snapshot freshness -----
     /// <summary>
     /// An unconsumed client snapshot advertises access, but the obligatory
     /// machine object named by its per-artifact checksum manifest contains

@@ -158,43 +158,43 @@ public class SimpleAction
     [JsonPropertyName("primaryDeviceName")]
     public string? PrimaryDeviceName { get; set; }
 
-    /// <summary>Smarter: device ID for deep linking and analytics</summary>
+    /// <summary>Device ID for deep linking and analytics</summary>
     [JsonPropertyName("primaryDeviceId")]
     public string? PrimaryDeviceId { get; set; }
 
-    /// <summary>Smarter: array of affected device hostnames for "View List" modal</summary>
+    /// <summary>Array of affected device hostnames for "View List" modal</summary>
     [JsonPropertyName("affectedDeviceNames")]
     public List<string>? AffectedDeviceNames { get; set; }
 
-    /// <summary>Smarter: First seen date for timeline context</summary>
+    /// <summary>First seen date for timeline context</summary>
     [JsonPropertyName("firstSeenDate")]
     public DateTime? FirstSeenDate { get; set; }
 
-    /// <summary>Smarter: Service business impact (HBI | MBI | LBI | unknown)</summary>
+    /// <summary>Service business impact (HBI | MBI | LBI | unknown)</summary>
     [JsonPropertyName("businessImpact")]
     public string? BusinessImpact { get; set; }
 
-    /// <summary>Smarter: Reason why this action applies to service business impact tier</summary>
+    /// <summary>Reason why this action applies to service business impact tier</summary>
     [JsonPropertyName("businessImpactReason")]
     public string? BusinessImpactReason { get; set; }
 
-    /// <summary>Smarter: Count of devices with HBI tier (hosting critical services)</summary>
+    /// <summary>Count of devices with HBI tier (hosting critical services)</summary>
     [JsonPropertyName("hbiDeviceCount")]
     public int HbiDeviceCount { get; set; }
 
-    /// <summary>Smarter: Count of devices with MBI tier (user-facing services)</summary>
+    /// <summary>Count of devices with MBI tier (user-facing services)</summary>
     [JsonPropertyName("mbiDeviceCount")]
     public int MbiDeviceCount { get; set; }
 
-    /// <summary>Smarter: Count of devices with LBI tier (staff workstations)</summary>
+    /// <summary>Count of devices with LBI tier (staff workstations)</summary>
     [JsonPropertyName("lbiDeviceCount")]
     public int LbiDeviceCount { get; set; }
 
-    /// <summary>Smarter: Count of devices with unclassified business impact</summary>
+    /// <summary>Count of devices with unclassified business impact</summary>
     [JsonPropertyName("unclassifiedDeviceCount")]
     public int UnclassifiedDeviceCount { get; set; }
 
-    /// <summary>Smarter: Caveat disclaiming action for future devices if no critical devices affected</summary>
+    /// <summary>Caveat disclaiming action for future devices if no critical devices affected</summary>
     [JsonPropertyName("contextCaveat")]
     public string? ContextCaveat { get; set; }
 }

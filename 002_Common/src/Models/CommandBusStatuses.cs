@@ -67,9 +67,8 @@ public static class CommandExecutionResultCode
     public const string UpdaterUnavailable = "UPDATER_UNAVAILABLE";
 
     /// <summary>
-    /// Credential wiped after valid MAGI-rejected proof-of-possession failure
-    /// (auth-001 §10.7). Distinct from EXECUTION_FAILED — not a transient
-    /// command error.
+    /// Credential wiped after valid MAGI-rejected proof-of-possession failure.
+    /// Distinct from EXECUTION_FAILED — not a transient command error.
     /// </summary>
     public const string DeviceRotated = "DEVICE_ROTATED";
 }

@@ -13,7 +13,7 @@ public static class CommandType
     /// <summary>
     /// Authenticated, bounded, read-only device reachability probe. Daemon-safe
     /// and root-free: proves the daemon polled, decrypted, ran and reported a
-    /// command for THIS device. MAGI-DUSK-021.
+    /// command for THIS device.
     ///
     /// v1 contract: the client daemon handler returns Probe as Unsupported
     /// from polished v0.40 onward. MAGI's TypeScript catalog test
@@ -24,7 +24,7 @@ public static class CommandType
     public const string Probe = "Probe";
 
     /// <summary>
-    /// Push-driven updater "check now" sync command (U-B1). The
+    /// Push-driven updater "check now" sync command. The
     /// polled DeviceClient.Commands.Update handler then dispatches this to the
     /// running ClientUpdateService through its DI-registered delegate; a pure
     /// updater device (the tray daemon only) answers
@@ -36,17 +36,17 @@ public static class CommandType
     /// <summary>
     /// Immediate client-owned collect + immediate single-record best-effort
     /// telemetry send. Distinct from the monotonic *.resync.signal lanes — this
-    /// command cannot debounce or fail open. MAGI-rc23 ee-33.
+    /// command cannot debounce or fail open.
     /// </summary>
     public const string Resync = "Resync";
 
-    /// <summary>Units 2-15: operator-triggered argument-free targeted resync work orders.</summary>
+    /// <summary>Operator-triggered argument-free targeted resync work orders.</summary>
     public const string ResyncInventory = "ResyncInventory";
     public const string ResyncCompliance = "ResyncCompliance";
     public const string HardResync = "HardResync";
 
     /// <summary>
-    /// Silent single-device credential rotation (auth-001 §10.19). Distinct
+    /// Silent single-device credential rotation. Distinct
     /// from <see cref="UpdateClient"/>; MAGI enqueues only on AUTH_PROOF_INVALID
     /// after a valid Ed25519 signature.
     /// </summary>

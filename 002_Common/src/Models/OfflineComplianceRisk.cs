@@ -1,9 +1,8 @@
 namespace Common.Models;
 
 /// <summary>
-/// Offline-risk vocabulary for security_signals.tier_risk (BrateTia-Client-Compliance-
-/// Expansion-Plan.md §7.1). Unknown axes count as worst-case (CRITICAL) so
-/// a missing axis reads as "can't confirm safe". SQL CASE
+/// Offline-risk vocabulary for security_signals.tier_risk. Unknown axes count
+/// as worst-case (CRITICAL) so a missing axis reads as "can't confirm safe". SQL CASE
 /// encodings and the TS mirror must stay in lockstep with these ordinals.
 /// </summary>
 public enum OfflineComplianceRisk
