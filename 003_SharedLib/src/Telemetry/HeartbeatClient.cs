@@ -36,13 +36,13 @@ public sealed class HeartbeatClient
     private bool _telemetryEnabled = true; // Default, updated from heartbeat response
     private int _consecutiveFailures;
 
-    // Track command execution results for ACK in next heartbeat (PHASE 4 integration)
+    // Track command execution results for ACK in next heartbeat
     private List<Common.Models.CommandExecutionAck> _pendingCommandAcks = new();
 
     // Track auth token persistence (CACHE-FIRST pattern like telemetry SAS)
     private string? _lastStoredAuthToken;
 
-    // Track commands from last heartbeat for command dispatch (PHASE 4 integration)
+    // Track commands from last heartbeat for command dispatch
     private List<Common.Models.DeviceCommand> _lastCommands = new();
 
     // Config signature tracking (cloud-driven config change detection)
@@ -165,7 +165,7 @@ public sealed class HeartbeatClient
     }
 
     /// <summary>
-    /// PHASE 4: Set command execution results to be sent in next heartbeat
+    /// Set command execution results to be sent in next heartbeat
     /// Called by orchestrator after executing commands from heartbeat response
     /// </summary>
     public void SetCommandExecutionResults(List<Common.Models.CommandExecutionAck> results)
@@ -287,7 +287,7 @@ public sealed class HeartbeatClient
                 return false;
             }
 
-        // PHASE 4: Build heartbeat request with command execution results (if any queued)
+        // Build heartbeat request with command execution results (if any queued)
         var lastScanStart = MetaData.GetLastScanStartTime();
         var lastScanEnd = MetaData.GetLastScanEndTime();
         var prevScanEnd = MetaData.GetPrevScanEndTime();
@@ -388,7 +388,7 @@ public sealed class HeartbeatClient
         };
         httpReq.Headers.TryAddWithoutValidation("Accept", "application/json");
 
-        // PHASE 2 FIX (v13): Heartbeat must NOT use SAS authentication.
+        // Heartbeat must NOT use SAS authentication.
         // A brand-new device has no SAS URLs yet -- requiring SAS for heartbeat
         // creates a chicken-and-egg problem: device can't register without SAS,
         // but SAS is only issued from heartbeat/registration response.
@@ -469,7 +469,7 @@ public sealed class HeartbeatClient
     }
 
     /// <summary>
-    /// Handle enhanced heartbeat response with command dispatch (PHASE 3 implementation).
+    /// Handle enhanced heartbeat response with command dispatch.
     /// </summary>
     /// <returns>True if config/command payload was processed; false if response was malformed.</returns>
     private bool HandleEnhancedHeartbeatResponse(Common.Models.HeartbeatResponseV2 data)
@@ -649,7 +649,7 @@ public sealed class HeartbeatClient
                 return false; // Skip further processing this cycle
             }
 
-            // PHASE 1: Enhanced SAS URL processing for telemetry uploads
+            // Enhanced SAS URL processing for telemetry uploads
             if (_telemetryEnabled && payload.ContainsKey("sasUrls"))
             {
                 var sasResult = JsonSerializer.Deserialize<SasUrls>(
@@ -659,7 +659,7 @@ public sealed class HeartbeatClient
                 {
                     var expiryHours = GetPayloadDouble(payload, "sasExpiryHours", 6);
 
-                    // PHASE 1 (Task 1): Store SAS URLs in metadata for status tracking
+                    // Store SAS URLs in metadata for status tracking
                     StoreSasStatusInMetadata(sasResult, expiryHours);
 
                     // Store real SAS URLs for telemetry uploader
@@ -691,7 +691,7 @@ public sealed class HeartbeatClient
             }
             else
             {
-                // PHASE 2 FIX (v12): Missing SAS URLs when telemetry is enabled = error, not default.
+                // Missing SAS URLs when telemetry is enabled = error, not default.
                 // Treat as heartbeat failure so device will retry next cycle to get SAS URLs.
                 // This prevents devices from operating with telemetryEnabled=true but no actual SAS credentials.
                 _logger.LogWarning("[HeartbeatClient] Telemetry enabled but no SAS URLs provided by server");
@@ -760,7 +760,7 @@ public sealed class HeartbeatClient
                 }
             }
 
-            // PHASE 4 INTEGRATION: Store commands for orchestrator to consume
+            // Store commands for orchestrator to consume
             if (data.Commands != null && data.Commands.Count > 0)
             {
                 _lastCommands = new List<Common.Models.DeviceCommand>(data.Commands);
@@ -892,7 +892,7 @@ public sealed class HeartbeatClient
                 MetaData.UpdateValue("ConfirmedDeviceId", conn, (long?)null, config.DeviceId);
                 _logger.LogDebug("[HeartbeatClient] Updated Cloud-confirmed DeviceId in metadata");
 
-                // PHASE 1 V17: Cloud overrides local DeviceId authority.
+                // Cloud overrides local DeviceId authority.
                 // This ensures the agent's local identity always matches what the cloud issued.
                 var currentDeviceId = MetaData.GetValue("DeviceId", conn).Item2;
                 if (currentDeviceId != config.DeviceId)
@@ -982,7 +982,7 @@ public sealed class HeartbeatClient
     }
 
     /// <summary>
-    /// PHASE 1 (Task 1): Store SAS URL status and metadata in metadata table for heartbeat tracking.
+    /// Store SAS URL status and metadata in metadata table for heartbeat tracking.
     /// </summary>
     private void StoreSasStatusInMetadata(SasUrls sasResult, double expiryHours)
     {
@@ -1028,7 +1028,7 @@ public sealed class HeartbeatClient
     }
 
     /// <summary>
-    /// PHASE 1 (Task 1): Track heartbeat failures for monitoring and debugging.
+    /// Track heartbeat failures for monitoring and debugging.
     /// </summary>
     private void StoreSasFailureStatus(string reason)
     {
@@ -1077,7 +1077,7 @@ public sealed class HeartbeatClient
     }
 
     /// <summary>
-    /// PHASE 2 (v15): Validates that SAS URLs are real Azure SAS URLs, not mock/default values.
+    /// Validates that SAS URLs are real Azure SAS URLs, not mock/default values.
     /// Checks for presence and basic SAS URL format (contains .table.core.windows.net and sig= parameter).
     /// </summary>
     private static bool HasValidSasUrls(HeartbeatResponse.ConfigBlob? config)
@@ -1376,7 +1376,7 @@ public sealed class HeartbeatClient
     }
 
     /// <summary>
-    /// PHASE 4 INTEGRATION: Consume commands from last heartbeat response.
+    /// Consume commands from last heartbeat response.
     /// Returns command list and clears it so commands are processed exactly once.
     /// </summary>
     public List<Common.Models.DeviceCommand> ConsumeCommands()
@@ -1461,7 +1461,7 @@ public sealed class HeartbeatClient
     }
 
     /// <summary>
-    /// PHASE 5: Get current per-type telemetry delivery status for heartbeat transport
+    /// Get current per-type telemetry delivery status for heartbeat transport
     /// Returns JSON object with app, cve, perf, signals and machine status and timestamps
     /// </summary>
     private string? GetTelemetryStatusJson()
