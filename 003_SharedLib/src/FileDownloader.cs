@@ -98,7 +98,7 @@ public static class FileDownloader
     /// <param name="skipLastModifiedCheck">If true, bypass comparing the remote last-modified timestamp and always download the latest file.</param>
     public static async Task<FileDownloadResult> GetLatestFile(string url, string fileName, ILogger logger, SqliteConnection? connection = null, bool skipLastModifiedCheck = false)
     {
-        var storedLastModifiedTicks = MetaData.GetValue(fileName, connection).Item1.GetValueOrDefault();
+        var storedLastModifiedTicks = MetaData.GetValue(fileName, connection).IntValue.GetValueOrDefault();
         DirectoryInfo? tempPath = null;
         try
         {

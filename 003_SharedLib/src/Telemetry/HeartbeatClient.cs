@@ -250,7 +250,7 @@ public sealed class HeartbeatClient
             try
             {
                 using var conn = DatabaseFactory.CreateApplicationConnection();
-                authTokenForRequest = SecureMetadata.GetValueSecure("Device_AuthToken", conn).Item2;
+                authTokenForRequest = SecureMetadata.GetValueSecure("Device_AuthToken", conn).TextValue;
                 if (!string.IsNullOrWhiteSpace(authTokenForRequest))
                 {
                     _logger.LogDebug("[HeartbeatClient] Including persisted auth token in heartbeat request");
@@ -877,13 +877,13 @@ public sealed class HeartbeatClient
             using var conn = DatabaseFactory.CreateApplicationConnection();
 
             // TRACKING: Detect changes to each field for optimized SQLite writes
-            var cachedDeviceId = MetaData.GetValue("ConfirmedDeviceId", conn).Item2;
-            var cachedAuthToken = SecureMetadata.GetValueSecure("Device_AuthToken", conn).Item2;
-            var cachedState = MetaData.GetValue("Device_State", conn).Item2;
-            var cachedOrgId = MetaData.GetValue("Device_OrgId", conn).Item2;
-            var cachedLicenseType = MetaData.GetValue("Device_LicenseType", conn).Item2;
-            var cachedTelemetry = MetaData.GetValue("Device_TelemetryEnabled", conn).Item2;
-            var cachedHeartbeat = MetaData.GetValue("Device_HeartbeatInterval", conn).Item2;
+            var cachedDeviceId = MetaData.GetValue("ConfirmedDeviceId", conn).TextValue;
+            var cachedAuthToken = SecureMetadata.GetValueSecure("Device_AuthToken", conn).TextValue;
+            var cachedState = MetaData.GetValue("Device_State", conn).TextValue;
+            var cachedOrgId = MetaData.GetValue("Device_OrgId", conn).TextValue;
+            var cachedLicenseType = MetaData.GetValue("Device_LicenseType", conn).TextValue;
+            var cachedTelemetry = MetaData.GetValue("Device_TelemetryEnabled", conn).TextValue;
+            var cachedHeartbeat = MetaData.GetValue("Device_HeartbeatInterval", conn).TextValue;
             var changesCount = 0;
 
             // Only write if changed: Device ID
@@ -894,7 +894,7 @@ public sealed class HeartbeatClient
 
                 // Cloud overrides local DeviceId authority.
                 // This ensures the agent's local identity always matches what the cloud issued.
-                var currentDeviceId = MetaData.GetValue("DeviceId", conn).Item2;
+                var currentDeviceId = MetaData.GetValue("DeviceId", conn).TextValue;
                 if (currentDeviceId != config.DeviceId)
                 {
                     MetaData.UpdateValue("DeviceId", conn, (long?)null, config.DeviceId);
@@ -1475,9 +1475,9 @@ public sealed class HeartbeatClient
 
             foreach (var type in types)
             {
-                var lastSuccess = MetaData.GetValue($"Telemetry_{type}_LastSuccess", conn).Item2;
-                var failures = (int)MetaData.GetValue($"Telemetry_{type}_ConsecutiveFailures", conn).Item1.GetValueOrDefault();
-                var lastStatus = MetaData.GetValue($"Telemetry_{type}_LastStatus", conn).Item2 ?? "UNKNOWN";
+                var lastSuccess = MetaData.GetValue($"Telemetry_{type}_LastSuccess", conn).TextValue;
+                var failures = (int)MetaData.GetValue($"Telemetry_{type}_ConsecutiveFailures", conn).IntValue.GetValueOrDefault();
+                var lastStatus = MetaData.GetValue($"Telemetry_{type}_LastStatus", conn).TextValue ?? "UNKNOWN";
 
                 status[type] = new
                 {
