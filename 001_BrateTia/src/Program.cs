@@ -296,10 +296,10 @@ public class Program
                 logger.LogInformation("Agent process performance sampler started.");
             }
 
-            Func<string, string, Task<(bool Ok, string SessionId, string Error)>> forwardClientRequestAsync =
+            Func<string, string, Task<(bool Success, string Message, string CommandId)>> forwardClientRequestAsync =
                 (command, parameter) => bridge.ForwardClientCommandAsync(command, parameter);
 
-            Func<Task<(bool Ok, int Port, string Error)>> ensureIpcServerRunningAsync =
+            Func<Task<(bool Success, int Attempt, string Message)>> ensureIpcServerRunningAsync =
                 () => bridge.StartServerWithRetriesAsync(3, 10, cts.Token);
             Func<bool> isIpcServerRunning = () => bridge.IsEngineIpcConnected;
 

@@ -20,7 +20,7 @@ namespace BrateTia
         private readonly (bool licensed, string orgId, string deviceId, string deviceToken) _contextSnapshot;
         private readonly EngineUiBridgeHost.LicenseInfoSnapshot _licenseInfo;
         private readonly Func<string, string, Task<(bool accepted, string message, string id)>> _forwardCommandAsync;
-        private readonly Func<Task<(bool accepted, int pid, string message)>> _startServerAsync;
+        private readonly Func<Task<(bool accepted, int attempt, string message)>> _startServerAsync;
         private readonly Func<bool> _isEngineConnected;
         private readonly Action<string>? _log;
         private readonly WebView2 _webView;
@@ -37,7 +37,7 @@ namespace BrateTia
             (bool licensed, string orgId, string deviceId, string deviceToken) contextSnapshot,
             EngineUiBridgeHost.LicenseInfoSnapshot licenseInfo,
             Func<string, string, Task<(bool accepted, string message, string id)>> forwardCommandAsync,
-            Func<Task<(bool accepted, int pid, string message)>> startServerAsync,
+            Func<Task<(bool accepted, int attempt, string message)>> startServerAsync,
             Func<bool> isEngineConnected,
             Action<string>? log = null)
         {
@@ -346,7 +346,7 @@ namespace BrateTia
                     {
                         type = "msec-start-server-ack",
                         accepted = result.accepted,
-                        pid = result.pid,
+                        pid = result.attempt,
                         message = result.message,
                         sentAtUtc = DateTimeOffset.UtcNow
                     });
