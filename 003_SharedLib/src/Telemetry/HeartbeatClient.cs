@@ -797,16 +797,7 @@ public sealed class HeartbeatClient
             // NOTE: Commands will be executed by orchestrator on next cycle
 
             // Track ACK commands for later confirmation
-            if (_trackCommandCallback != null && data.Commands != null)
-            {
-                foreach (var command in data.Commands)
-                {
-                    if (command.RequiresAck)
-                    {
-                        _trackCommandCallback(command.CommandId, command.CommandType.ToString(), command.Payload is null ? "" : JsonSerializer.Serialize(command.Payload));
-                    }
-                }
-            }
+            TrackCommandsRequiringAck(data.Commands);
 
             ResetHeartbeatFailure();
             _logger.LogInformation("[HeartbeatClient] Enhanced heartbeat successful - State: {State}", _deviceState);
@@ -861,13 +852,26 @@ public sealed class HeartbeatClient
 
         // Commands other than Configuration still go to the orchestrator, and those that need it are tracked for their ACK.
         _lastCommands = data.Commands?.ToList() ?? new List<Common.Models.DeviceCommand>();
-        foreach (var command in _lastCommands.Where(c => c.RequiresAck))
-        {
-            _trackCommandCallback?.Invoke(command.CommandId, command.CommandType, command.Payload is null ? "" : JsonSerializer.Serialize(command.Payload));
-        }
+        TrackCommandsRequiringAck(_lastCommands);
 
         ResetHeartbeatFailure();
         return true;
+    }
+
+    /// <summary>
+    /// Hands each command that requires an ACK, with its payload as JSON, to the tracking callback.
+    /// </summary>
+    private void TrackCommandsRequiringAck(IEnumerable<Common.Models.DeviceCommand>? commands)
+    {
+        if (_trackCommandCallback == null || commands == null)
+        {
+            return;
+        }
+
+        foreach (var command in commands.Where(c => c.RequiresAck))
+        {
+            _trackCommandCallback(command.CommandId, command.CommandType, command.Payload is null ? "" : JsonSerializer.Serialize(command.Payload));
+        }
     }
 
     private void StoreDeviceStateInMetadata(DeviceStateConfig config, string? state, string? authToken = null)
